@@ -389,6 +389,71 @@ public partial class MainWindow : Window
         await UruchomAsync();
     }
 
+    // Liczy wybrany raport - w jednej firmie albo we wszystkich firmach biura - i pokazuje wynik.
+    private async Task UruchomAsync()
+    {
+        var raport = WybranyRaport;
+        if (raport == null)
+        {
+            return;
+        }
+
+        Dictionary<string, object?> parametry;
+        try
+        {
+            parametry = OdczytajParametry(raport);
+        }
+        catch (FormatException wyjatek)
+        {
+            UstawStatus(wyjatek.Message, blad: true);
+            return;
+        }
+
+        _anulowanie = new CancellationTokenSource();
+        var token = _anulowanie.Token;
+        UstawZajetosc(true);
+        UstawStatus("Liczę raport „" + raport.Nazwa + "”…");
+        try
+        {
+            WynikRaportu wynik;
+            if (_praca.Biuro)
+            {
+                (wynik, _podsumowanie) = await WykonawcaBiura.WykonajAsync(raport, _praca, parametry,
+                    new Progress<string>(tekst => UstawStatus(tekst)), token);
+            }
+            else
+            {
+                wynik = await WykonawcaRaportu.WykonajAsync(raport, _sesja, parametry, token);
+            }
+
+            // Step 2 reads the year, balance version and statement of the shown result from here.
+            _parametryWyniku = parametry;
+            PokazWynik(wynik);
+            if (_praca.Biuro)
+            {
+                PokazPodsumowanieBiura(wynik.Obciety);
+            }
+            else
+            {
+                UstawStatus("");
+            }
+        }
+        catch (Exception) when (token.IsCancellationRequested)
+        {
+            // A cancelled query may surface as a SqlException rather than a cancellation.
+            UstawStatus("Przerwano - wynik nie został policzony.", blad: true);
+        }
+        catch (Exception wyjatek)
+        {
+            Log.Blad("Raport „" + raport.Nazwa + "” nie powiódł się.", wyjatek);
+            UstawStatus(Komunikaty.Opisz(wyjatek), blad: true);
+        }
+        finally
+        {
+            UstawZajetosc(false);
+        }
+    }
+
     private void PokazPodsumowanieBiura(bool obciety)
     {
         var pominiete = _podsumowanie.Where(p => p.Pominiety != null).ToList();

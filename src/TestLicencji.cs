@@ -37,7 +37,7 @@ public static class TestLicencji
             Wartosc("login") ?? "", Wartosc("haslo") ?? "");
         // Any wersja other than "nexo" selects GT.
         ProgramInsert program = (Wartosc("wersja") ?? "nexo").Equals("nexo",
-            StringComparison.OrdinalIgnoreCase) ? ProgramInsert.Nexo : ProgramInsert.GT;
+            StringComparison.OrdinalIgnoreCase) ? ProgramInsert.RewizorNexo : ProgramInsert.RewizorGT;
         Podmiot podmiot = new()
         {
             Baza = Wartosc("baza") ?? "", Program = program, Nip = Wartosc("nip") ?? "", Zgodny = true,
@@ -47,7 +47,7 @@ public static class TestLicencji
             new Operator("0", Environment.UserName, Environment.UserName), false)
         { WeryfikujCertyfikat = Wartosc("certyfikat") is not null };
 
-        Co($"Program ATIKONTABILANSIRZS, środowisko {Core.SrodowiskoLicencji.Produkcja}, " +
+        Co($"Program ATIKONTABILANSIRZS, środowisko {AtisoftLicensing.SDK.Client.Core.Core.SrodowiskoLicencji.Produkcja}, " +
            $"baza {podmiot.Baza} ({program}).");
 
         // Without a configured secret, Podlacz is expected to refuse with
@@ -73,7 +73,7 @@ public static class TestLicencji
             Licencja.Podlacz(sesja, sekret);
             Co("OK: fasada i panel złożone.");
 
-            string? werdykt = await Licencja.SprawdzAsync(biuroWLokalnymTrybie:
+            string? werdykt = await Licencja.SprawdzAsync(null, trybBiura:
                 args.Any(a => a.Equals("biuro", StringComparison.OrdinalIgnoreCase)));
             Co($"Werdykt: {(werdykt is null ? "wolno pracować" : $"blokada - {werdykt}")}");
             Co($"Funkcje: RAPORTY={Licencja.Raporty}, PODLACZANIE_KONT={Licencja.PodlaczanieKont}, " +

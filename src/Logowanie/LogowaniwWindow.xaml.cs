@@ -482,7 +482,7 @@ public partial class LogowanieWindow : Window
         // Settings are saved before the licence check. A refusal keeps the dialog open and shows
         // the reason.
         if (!await LicencjaPozwalaAsync(sesja, biuro: false)) return;
-        Praca = new Praca(new[] { sesja });
+        Praca = new Praca(new[] { sesja }, biuro: false);
         DialogResult = true;
     }
 

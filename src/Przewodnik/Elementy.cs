@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace RewizorSerwis.Przewodnik;
 
@@ -34,4 +35,17 @@ internal static partial class Elementy
     /// <summary>Wiersz drzewa = jego nagłówek (<c>PART_Header</c> z szablonu), a bez niego cały element.</summary>
     public static FrameworkElement? Naglowek(TreeViewItem element)
         => element.Template?.FindName("PART_Header", element) as FrameworkElement ?? element;
+
+    /// <summary>Pierwszy w drzewie wizualnym potomek typu <typeparamref name="T"/> spełniający warunek; <c>null</c>, gdy brak.</summary>
+    public static T? Potomek<T>(DependencyObject? korzen, Func<T, bool>? warunek = null) where T : DependencyObject
+    {
+        if (korzen is null) return null;
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(korzen); i++)
+        {
+            var dziecko = VisualTreeHelper.GetChild(korzen, i);
+            if (dziecko is T t && (warunek is null || warunek(t))) return t;
+            if (Potomek(dziecko, warunek) is { } glebiej) return glebiej;
+        }
+        return null;
+    }
 }

@@ -174,7 +174,7 @@ public static class WykonawcaBiura
         await using var polaczenie = await SqlSerwery.OtworzAsync(sesja.Serwer, sesja.Podmiot.Baza, sesja.WeryfikujCertyfikat, ct);
         await using var zapytanie = polaczenie.CreateCommand();
         zapytanie.CommandTimeout = 30;
-        if (sesja.Program.Linia() == LiniaProgramu.ZoeVee)
+        if (sesja.Program.Linia() == LiniaProgramu.GtNavireo)
         {
             var rok = Convert.ToString(param.GetValueOrDefault("RokObrotowy")) ?? "";
             zapytanie.CommandText = nexo

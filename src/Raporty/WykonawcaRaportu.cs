@@ -30,7 +30,7 @@ namespace RewizorSerwis.Raporty
             CancellationToken ct)
         {
             // Raport z niedozwolonymi poleceniami nie jest wykonywany.
-            if (StrazRaportu.Sprawdz(raport.Zapytanie).Count > 0)
+            if (StrazRaportu.Sprawdz(raport.Sql).Count > 0)
             {
                 throw new InvalidOperationException(
                     $"Raport „{raport.Nazwa}” zawiera niedozwolone polecenia — został odrzucony.");
@@ -40,7 +40,7 @@ namespace RewizorSerwis.Raporty
             // reports.
             if (sesja.Demo)
             {
-                return DaneDemo.Wykonaj(raport, sesja, parametry);
+                return DaneDemo.Raport(raport, sesja, parametry);
             }
 
             // The measured time includes opening the connection.
@@ -57,10 +57,10 @@ namespace RewizorSerwis.Raporty
             {
                 await using var polecenie = polaczenie.CreateCommand();
                 polecenie.Transaction = (SqlTransaction)transakcja;
-                polecenie.CommandTimeout = sesja.Limity.LimitCzasuZapytania;
+                polecenie.CommandTimeout = raport.LimitCzasuSekund;
                 // NOCOUNT stops row-count messages from statements that run ahead of the report's
                 // result set.
-                polecenie.CommandText = "SET NOCOUNT ON;\n" + raport.Zapytanie;
+                polecenie.CommandText = "SET NOCOUNT ON;\n" + raport.Sql;
                 foreach (var (nazwa, wartosc) in parametry ?? new Dictionary<string, object>())
                 {
                     // A value stored under the report's key name is never sent as a SQL parameter.
@@ -99,7 +99,11 @@ namespace RewizorSerwis.Raporty
                     tabela.Rows.Add(wiersz);
                 }
 
-                return new WynikRaportu(raport, tabela, kolumny, uciety, sesja.Demo, sw.Elapsed);
+                return new WynikRaportu
+                {
+                    Raport = raport, Tabela = tabela, Kolumny = kolumny, Obciety = uciety,
+                    Wykonano = DateTime.Now, Trwanie = sw.Elapsed,
+                };
             }
             finally
             {

@@ -135,7 +135,7 @@ public static partial class DziennikOperacji
                 operacja.Wiersze.Select(w => new NowaDefinicja(w.Konto, w.IdPola, w.Funkcja, w.Korygujaco)).ToList(),
                 ct);
             odwrotna = Nowa(sesja, k, RodzajOperacji.Dodanie,
-                dodanie.Dodane.Select(d => operacja.Wiersze.First(w => w.Konto == d.Item2.Konto && w.IdPola == d.Item2.IdPola && w.Funkcja == d.Item2.Funkcja) with { Id = d.Item1 }),
+                dodanie.Dodane.Select(d => operacja.Wiersze.First(w => w.Konto == d.Item2.Konto && w.IdPola == d.Item2.IdPola && w.Funkcja == d.Item2.Funkcja && w.Korygujaco == d.Item2.Korygujaco) with { Id = d.Item1 }),
                 cofa: operacja.Id);
         }
         // The log is read again here, not taken from the caller. The stored copy and the passed
@@ -191,7 +191,8 @@ public static partial class DziennikOperacji
         var host = indeksInstancji < 0 ? wynik : wynik[..indeksInstancji];
         var instancja = indeksInstancji < 0 ? "" : wynik[indeksInstancji..];
         host = host.Split(',')[0];	// port podaje się po przecinku: "host,1433"
-        if (host is "." or "(local)" or "127.0.0.1"
+        if (host is "." or "127.0.0.1"
+            || host.Equals("(local)", StringComparison.OrdinalIgnoreCase)
             || host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
         {
             host = Environment.MachineName;
@@ -241,6 +242,20 @@ public static partial class DziennikOperacji
         {
             // A failure stops merging the remaining files. Files already merged stay renamed.
             Log.Ostrzezenie("Nie udało się scalić starych plików historii operacji.", ex);
+        }
+    }
+
+    /// <summary>
+    /// Zapisuje operację w dzienniku technicznym wiersz po wierszu, z operatorem, kontem Windows
+    /// i komputerem.
+    /// </summary>
+    private static void ZalogujSzczegoly(Sesja sesja, OperacjaUmiejscowienia operacja)
+    {
+        Log.Info($"Operacja {operacja.Id}: {operacja.Opis} (baza {operacja.Baza}, {ZapisUmiejscowienia.Kto(sesja)}).");
+        foreach (var w in operacja.Wiersze)
+        {
+            Log.Info($"  {(operacja.Rodzaj == RodzajOperacji.Dodanie ? "+" : "-")} {w.Konto} → {w.Pozycja} · " +
+                $"{Funkcje.Nazwa(w.Funkcja)}{(w.Korygujaco ? " (korygująco)" : "")} (id {w.Id}, pole {w.IdPola})");
         }
     }
 }

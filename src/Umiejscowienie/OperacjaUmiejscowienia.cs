@@ -59,7 +59,7 @@ public sealed class OperacjaUmiejscowienia
     /// <summary>
     /// One row gives "wiersz", and any other count, including 0, gives "wierszy".
     /// </summary>
-    public string Opis => $"{Czas:dd.MM.yyyy HH:mm} · {(Rodzaj == RodzajOperacji.Dodawanie ? "dodanie" : "usunięcie")} · " +
+    public string Opis => $"{Czas:dd.MM.yyyy HH:mm} · {(Rodzaj == RodzajOperacji.Dodanie ? "dodanie" : "usunięcie")} · " +
         $"{Wiersze.Count} {(Wiersze.Count == 1 ? "wiersz" : "wierszy")} · {Sprawozdanie} {Rok} · {Operator}" +
         (Cofa is not null ? " · (cofnięcie)" : "") + (CofnietaPrzez is not null ? " · COFNIĘTA" : "");
 

@@ -34,10 +34,9 @@ public static class Podpowiedzi
             if (trafienie is not null) return trafienie;
         }
         var cyfry = new string(konto.Where(char.IsDigit).ToArray());
-        // The loop starts at 2 at most and stops at 2, so only the two-digit prefix is tried, and
-        // only when the number has at least three digits. For example, "201-05" gives digits
-        // "20105" and prefix "20".
-        for (var n = Math.Min(cyfry.Length, 3) - 1; n >= 2; n--)
+        // The longer prefix (up to three digits, shorter than the number) is tried before the
+        // two-digit one. For example, "201-05" gives digits "20105" and prefixes "201", then "20".
+        for (var n = Math.Min(cyfry.Length - 1, 3); n >= 2; n--)
         {
             var poczatek = cyfry[..n];
             var kandydaci = definicje.Where(d => new string(d.Konto.Where(char.IsDigit).ToArray()).StartsWith(poczatek, StringComparison.Ordinal)).ToList();

@@ -65,7 +65,7 @@ public static class TestBiura
             // 1. Bilans w trybie biura: jedna definicja, wszystkie bazy, kolumny Podmiot/NIP/Baza
             raport.AppendLine("== 1. Raport bilansu w trybie biura");
             var (wynik, pods) = await WykonawcaBiura.WykonajAsync(bilans, praca,
-                new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" });
+                new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
             foreach (var p in pods)
                 raport.AppendLine($"     {p.Nazwa}: {p.Wierszy} wierszy, {p.Pominiety ?? "policzona"}, {string.Join(", ", p.Statusy.Select(s => $"{s.Key} {s.Value}"))}");
 
@@ -80,12 +80,12 @@ public static class TestBiura
             Wynik(zBaz == pods.Count(x => x.Wierszy > 0), $"wiersze z {zBaz} baz");
 
             // 2. Raport RZiS w trybie biura
-            var (rz, praz) = await WykonawcaBiura.WykonajAsync(rzs, praca, new Dictionary<string, object?> { ["RokObrotowy"] = rok });
+            var (rz, praz) = await WykonawcaBiura.WykonajAsync(rzs, praca, new Dictionary<string, object?> { ["RokObrotowy"] = rok }, null, CancellationToken.None);
             Wynik(praz.All(x => x.Pominiety == null), $"raport RZiS: {rz.Tabela.Rows.Count} wierszy z {praz.Count} firm");
 
             // 3. Rok z poza zakresu firm pomija, nie przerywa
             var (_, thin) = await WykonawcaBiura.WykonajAsync(bilans, praca,
-                new Dictionary<string, object?> { ["RokObrotowy"] = "2099", ["WersjaBilansu"] = "Bilans" });
+                new Dictionary<string, object?> { ["RokObrotowy"] = "2099", ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
             // All is true on an empty list, but thin[0] then throws, and the catch below records
             // that as a failure.
             Wynik(thin.All(x => x.Pominiety?.Contains("brak roku") == true), "rok 2099: firmy pominięte z powodem (" + thin[0].Pominiety + ")");
@@ -165,7 +165,7 @@ public static class TestBiura
                     // The operation is journaled right after the write, so the undo below can
                     // reverse exactly the Ids that were added.
                     var opp = DziennikOperacji.Nowa(f.Sesja, f.Kontekst, RodzajOperacji.Dodanie,
-                        wynikZapisu.Dodane.Select(x => new WierszDziennika(x.Id, x.Def.Konto, x.Def.IdPola, pole.Sciezka, x.Def.Funkcja, x.Def.Korygujaco)));
+                        wynikZapisu.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, pole.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
                     DziennikOperacji.Dopisz(f.Sesja, opp);
                     // Only firms that were actually written to are listed here, and only those are
                     // undone.
@@ -175,7 +175,7 @@ public static class TestBiura
 
                 // raport po zmianie: obie firmy, wpis na właściwej pozycji
                 var (_, posplowPo) = await WykonawcaBiura.WykonajAsync(bilans, praca,
-                    new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" });
+                    new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
                 raport.AppendLine("     po zapisie: " + string.Join(", ", posplowPo.Select(x => $"{x.Nazwa} {x.Wierszy}")));
 
                 foreach (var (f, opp) in operacje)
@@ -216,7 +216,7 @@ public static class TestBiura
         raport.AppendLine("== nexo: raporty w trybie biura");
 
         var (wynik, pods) = await WykonawcaBiura.WykonajAsync(bilans, praca,
-            new Dictionary<string, object?> { ["Okres"] = okres, ["WersjaBilansu"] = "*" });
+            new Dictionary<string, object?> { ["Okres"] = okres, ["WersjaBilansu"] = "*" }, null, CancellationToken.None);
         foreach (var p in pods)
             raport.AppendLine($"     {p.Nazwa}: {p.Wierszy} wierszy, {p.Pominiety ?? "policzona"}, {string.Join(", ", p.Statusy.Select(s => $"{s.Key} {s.Value}"))}");
         Wynik(pods.All(x => x.Pominiety == null), "bilans: wszystkie firmy policzone");
@@ -234,7 +234,7 @@ public static class TestBiura
         }
 
         var (rz, praz) = await WykonawcaBiura.WykonajAsync(rzs, praca,
-            new Dictionary<string, object?> { ["Okres"] = okres });
+            new Dictionary<string, object?> { ["Okres"] = okres }, null, CancellationToken.None);
         var kolKonto = rz.Kolumny.First(k => k.Naglowek == "Konto").Nazwa;
         var kolSpr2 = rz.Kolumny.First(k => k.Naglowek == "Sprawozdanie").Nazwa;
         var porownawczy = rz.Tabela.Rows.Cast<System.Data.DataRow>().Where(r => ((string)r[kolSpr2]).Contains("porównawczy")).ToList();
@@ -244,7 +244,7 @@ public static class TestBiura
         Wynik(porownawczy.All(r => !((string)r[kolKonto]).StartsWith("490") && !((string)r[kolKonto]).StartsWith('5')), $"RZiS porównawczy bez 490 i zespołu 5 ({porownawczy.Count} wierszy porównawczego)");
 
         var (_, thin) = await WykonawcaBiura.WykonajAsync(bilans, praca,
-            new Dictionary<string, object?> { ["Okres"] = "Rok 2099", ["WersjaBilansu"] = "100" });
+            new Dictionary<string, object?> { ["Okres"] = "Rok 2099", ["WersjaBilansu"] = "100" }, null, CancellationToken.None);
         Wynik(thin.All(x => x.Pominiety?.Contains("brak okresu") == true), "okres 2099: firmy pominięte (" + thin[0].Pominiety + ")");
 
         var plik = Path.Combine(Path.GetTempPath(), "rs-test-biuro-nexo.xlsx");

@@ -203,7 +203,7 @@ VALUES (N'InsERT.Moria.SprawozdaniaFinansowe.Nowe.SprawozdanieFinansoweBO ' + CA
 
                 // rachunek zysków: BKZWF i funkcja w bilansie niedozwolone, w rzis dozwolone
                 raport.AppendLine("\n== 5. RZiS: Saldo WnBKZWF i Saldo Wn → cofnij");
-                var kr = await RepozytoriumSprawozdania.KontekstAsync(sesja, okres);
+                var kr = await RepozytoriumSprawozdania.KontekstAsync(sesja, okres, null);
                 var drzewoR = await RepozytoriumSprawozdania.DrzewoPolAsync(sesja, kr);
                 var polaR = UmiejscowienieWidok.Splaszcz(drzewoR).ToDictionary(x => x.Id);
                 var podpieteR = await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kr);

@@ -25,7 +25,7 @@ public static class TestPodpowiedzi
         // Any program value other than "nexo", or none at all, selects Rewizor.
         bool nexo = "nexo".Equals(f.GetValueOrDefault("program"),
             StringComparison.OrdinalIgnoreCase);
-        ProgramInsert program = nexo ? ProgramInsert.Nexo : ProgramInsert.Rewizor;
+        ProgramInsert program = nexo ? ProgramInsert.RewizorNexo : ProgramInsert.RewizorGT;
         string serwer = f.GetValueOrDefault("serwer") ??
                         (nexo ? @".\SQL2017" : @".\SQL2019");
         string baza = f.GetValueOrDefault("baza") ?? (nexo ? "Nexo_Demo_2" : "rewek");
@@ -34,7 +34,7 @@ public static class TestPodpowiedzi
         var sesja = new Sesja(program,
             new DaneSerwera(serwer, true), new InformacjaSerwera("", "", ""),
             new Podmiot { Baza = baza, Program = program, Zgodny = true },
-            new Operator("0", "TEST", "Test"), tylkoOdczyt: false);
+            new Operator("0", "TEST", "Test"), zapisFolder: false);
 
         var raportySprawozdan = KatalogRaportow.DlaProgramu(program);
         var sb = new StringBuilder(
@@ -89,7 +89,7 @@ public static class TestPodpowiedzi
                 sb.AppendLine("Przykłady chybionych:\n" + string.Join("\n", chybione));
 
             // konta z raportu: podpowiedź dla pierwszych 25 wierszy
-            WynikRaportu wynik = await WykonawcaRaportu.WykonajAsync(raport, sesja, pl);
+            WynikRaportu wynik = await WykonawcaRaportu.WykonajAsync(raport, sesja, pl, CancellationToken.None);
             // Columns are found by header text; First throws if either header is absent.
             string kKonto = wynik.Kolumny.First(c => c.Naglowek == "Konto").Nazwa,
                 kNazwa = wynik.Kolumny.First(c => c.Naglowek == "Nazwa konta").Nazwa;

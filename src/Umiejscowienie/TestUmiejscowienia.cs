@@ -56,7 +56,7 @@ public static class TestUmiejscowienia
             async Task<List<string>> RaportKont()
             {
                 var w = await WykonawcaRaportu.WykonajAsync(raportBilansu, sesja,
-                    new Dictionary<string, object> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" });
+                    new Dictionary<string, object> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, CancellationToken.None);
                 string kol = w.Kolumny.First(k => k.Naglowek == "Konto").Nazwa;
                 return w.Tabela.Rows.Cast<DataRow>().Select(wiersz => (string)wiersz[kol]).ToList();
             }
@@ -99,7 +99,7 @@ public static class TestUmiejscowienia
             if (podpowiedz != null)
             {
                 var dodano = await ZapisUmiejscowienia.DodajAsync(sesja, kontekst, new[] { new NowaDefinicja("248", podpowiedz.Pole.Id, podpowiedz.Funkcja, podpowiedz.Korygujaco) });
-                op = DziennikOperacji.Nowa(sesja, kontekst, RodzajOperacji.Dopisanie, dodano.Dodane.Select(d => new WierszDziennika(d.Id, d.Dane.Konto, d.Dane.IdPola, podpowiedz.Pole.Sciezka, d.Dane.Funkcja, d.Dane.Korygujaco)));
+                op = DziennikOperacji.Nowa(sesja, kontekst, RodzajOperacji.Dodanie, dodano.Dodane.Select(d => new WierszDziennika(d.Id, d.Definicja.Konto, d.Definicja.IdPola, podpowiedz.Pole.Sciezka, d.Definicja.Funkcja, d.Definicja.Korygujaco)));
                 DziennikOperacji.Dopisz(sesja, op);
                 Sprawdz(dodano.Dodane.Count == 1, $"dodano Id {string.Join(", ", dodano.Dodane.Select(d => d.Id))}");
                 var kontaPoDodaniu = await RaportKont();
@@ -143,7 +143,7 @@ public static class TestUmiejscowienia
 
             var poBlokadzie = await ZapisUmiejscowienia.DodajAsync(sesja, kontekst, new[] { new NowaDefinicja("248", pola.Values.First(x => x.Definiowalne).Id, "SaldoWn", false) });
             Sprawdz(poBlokadzie.Dodane.Count == 1, "po zamknięciu „Definiuj” zapis przechodzi");
-            await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, poBlokadzie.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Dane.IdPola, d.Dane.Funkcja, d.Dane.Konto, d.Dane.Korygujaco)).ToList());
+            await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, poBlokadzie.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
 
             // 4. Status pozycji podlegający umiejscowieniu (0.3.2): podłączenie podpozycji 030-05-01 usuwa
             //    ją z raportu, a status 030-05 zmienia z „niepodłączone” na „dziedziczy” i na odwrót po cofnięciu
@@ -151,7 +151,7 @@ public static class TestUmiejscowienia
             async Task<Dictionary<string, string>> Statusy()
             {
                 var r = await WykonawcaRaportu.WykonajAsync(raportBilansu, sesja,
-                    new Dictionary<string, object> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" });
+                    new Dictionary<string, object> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, CancellationToken.None);
                 string kk = r.Kolumny.First(k => k.Naglowek == "Konto").Nazwa, ks = r.Kolumny.First(k => k.Naglowek == "Status").Nazwa;
                 return r.Tabela.Rows.Cast<DataRow>().ToDictionary(w => (string)w[kk], w => (string)w[ks]);
             }
@@ -167,7 +167,7 @@ public static class TestUmiejscowienia
                 Sprawdz(!po.ContainsKey("030-05-01"), "030-05-01 po fizycznym podłączeniu znika z raportu");
                 Sprawdz(po.GetValueOrDefault("030-05") == "dziedziczy", $"030-05 ma status „dziedziczy” ({po.GetValueOrDefault("030-05")})");
                 Sprawdz(po.GetValueOrDefault("030") == "dziedziczy", $"030 dalej „dziedziczy” ({po.GetValueOrDefault("030")})");
-                await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, dodano.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Dane.IdPola, d.Dane.Funkcja, d.Dane.Konto, d.Dane.Korygujaco)).ToList());
+                await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, dodano.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
                 var cofniete = await Statusy();
                 Sprawdz(cofniete.GetValueOrDefault("030-05-01") == "niepodłączone" && cofniete.GetValueOrDefault("030-05") == "niepodłączone",
                     "po cofnięciu 030-05 i 030-05-01 znów „niepodłączone”");
@@ -192,7 +192,7 @@ public static class TestUmiejscowienia
                 Sprawdz(powrot248.Count == 1, $"w roku {drugi.Rok} konto 248 ma definicję");
                 // sprzątanie: usuwamy to, co dodaliśmy, oba lata
                 foreach (var (k, w) in new[] { (kontekst, w1), (drugi, w2) })
-                    await ZapisUmiejscowienia.UsunAsync(sesja, k, w.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Dane.IdPola, d.Dane.Funkcja, d.Dane.Konto, d.Dane.Korygujaco)).ToList());
+                    await ZapisUmiejscowienia.UsunAsync(sesja, k, w.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
                 bool posprzatane = (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, drugi, "248")).Count == 0
                     && (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kontekst, "248")).Count == 0;
                 Sprawdz(posprzatane, "");

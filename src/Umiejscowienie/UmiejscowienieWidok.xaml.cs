@@ -571,7 +571,8 @@ public partial class UmiejscowienieWidok : UserControl
     /// <summary>Odświeża dostępność i opisy przycisków „Przypisz”, „Wyczyść przypisanie” i „Zapisz umiejscowienie”.</summary>
     private void AktualizujStan()
     {
-        var zaznaczone = _konta.Count(k => k.Zaznaczone);
+        // Counted in the shown group, where Cele() and Wyczysc_Click act.
+        var zaznaczone = Widoczne.Count(k => k.Zaznaczone);
         var cele = zaznaczone > 0 ? zaznaczone : KontaGrid.SelectedItems.Count;
         PrzypiszButton.IsEnabled = cele > 0 && WybranePole is { Definiowalne: true } && FunkcjaCombo.SelectedValue is string
                                                                                           && PasekZajetosci.Visibility != Visibility.Visible;
@@ -584,9 +585,8 @@ public partial class UmiejscowienieWidok : UserControl
                     : "Ustawia wybraną pozycję, funkcję i „korygująco” kontom z ptaszkiem. Nic jeszcze nie zapisuje w bazie.";
         PrzypiszButton.Content = cele > 0 ? $"Przypisz zaznaczonym kontom ({cele})" : "Przypisz zaznaczonym kontom";
 
-        // Same rule as clearing: ticked accounts if any, otherwise all accounts, here counted
-        // across every group.
-        var widoczne = zaznaczone > 0 ? _konta.Where(k => k.Zaznaczone) : _konta;
+        // Same rule as clearing: ticked accounts if any, otherwise all accounts of the shown group.
+        var widoczne = zaznaczone > 0 ? Widoczne.Where(k => k.Zaznaczone) : Widoczne;
         var doCzyszczenia = widoczne.Count(k => k.Pole != null || k.Zrodlo.Length > 0);
         WyczyscButton.IsEnabled = doCzyszczenia > 0 && PasekZajetosci.Visibility != Visibility.Visible;
         WyczyscButton.Content = doCzyszczenia > 0 ? $"Wyczyść przypisanie ({doCzyszczenia})" : "Wyczyść przypisanie";
@@ -598,7 +598,7 @@ public partial class UmiejscowienieWidok : UserControl
             : _biuro ? $"Zapisz umiejscowienie ({Odmiana.Konta(doZapisu)}, {Odmiana.Firmy(firmy)})…"
             : $"Zapisz umiejscowienie ({doZapisu})…";
 
-        PodpowiedzButton.IsEnabled = false;
+        PodpowiedzButton.IsEnabled = _konta.Any(k => k.Pole == null) && PasekZajetosci.Visibility != Visibility.Visible;
     }
 
     /// <summary>Pokazuje lub chowa pasek zajętości i odświeża przyciski.</summary>
