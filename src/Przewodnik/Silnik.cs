@@ -24,6 +24,8 @@ public static class Silnik
     private static DymekOkno? _dymek;
     private static Podswietlenie? _podswietlenie;
     private static DateTime? _gotoweOd, _brakCeluOd;
+    // Whether the step was seen waiting: only a move made in the step takes the guide on by itself.
+    private static bool _czekal;
     // What the bubble shows now; it is filled again only when this changes.
     private static (DymekOkno?, int, bool, bool) _pokazane;
 
@@ -95,6 +97,7 @@ public static class Silnik
         }
         Indeks = indeks;
         _gotoweOd = _brakCeluOd = null;
+        _czekal = false;
         if (Kroki[indeks].NaWejscie is { } naWejscie) Bezpiecznie(naWejscie);
         Odswiez();
     }
@@ -108,7 +111,8 @@ public static class Silnik
             var teraz = DateTime.Now;
 
             var zrobione = krok.Gotowe is { } gotowe && Bezpiecznie(gotowe);
-            _gotoweOd = zrobione ? _gotoweOd ?? teraz : null;
+            _czekal |= !zrobione;
+            _gotoweOd = zrobione && _czekal ? _gotoweOd ?? teraz : null;
             if (teraz - _gotoweOd >= TimeSpan.FromMilliseconds(OpoznieniePrzejscia))
             {
                 Dalej();
