@@ -411,6 +411,8 @@ public partial class MainWindow : Window
 
         _anulowanie = new CancellationTokenSource();
         var token = _anulowanie.Token;
+        // Progress<T> posts to the dispatcher, so a message may arrive after the run has ended.
+        var skonczone = false;
         UstawZajetosc(true);
         UstawStatus("Liczę raport „" + raport.Nazwa + "”…");
         try
@@ -419,7 +421,7 @@ public partial class MainWindow : Window
             if (_praca.Biuro)
             {
                 (wynik, _podsumowanie) = await WykonawcaBiura.WykonajAsync(raport, _praca, parametry,
-                    new Progress<string>(tekst => UstawStatus(tekst)), token);
+                    new Progress<string>(tekst => { if (!skonczone) UstawStatus(tekst); }), token);
             }
             else
             {
@@ -450,6 +452,7 @@ public partial class MainWindow : Window
         }
         finally
         {
+            skonczone = true;
             UstawZajetosc(false);
         }
     }

@@ -5,9 +5,7 @@ namespace RewizorSerwis.Model;
 /// <summary>Praca w jednej bazie: program, serwer, podmiot i operator z logowania.</summary>
 public sealed class Sesja
 {
-    /// <summary>
-    /// No member reads zapisFolder; the command-line modes pass false.
-    /// </summary>
+    /// <summary>Przy <paramref name="zapisFolder"/> = false sesja powstaje bez zapisu do folderu.</summary>
     public Sesja(ProgramInsert program, DaneSerwera serwer, InformacjaSerwera informacjaSerwera,
         Podmiot podmiot, Operator @operator, bool zapisFolder = true)
     {

@@ -122,7 +122,8 @@ public static class Silnik
             var cel = Widoczny(krok.Cel);
             var brakCelu = krok.Cel is not null && cel is null;
             _brakCeluOd = brakCelu ? _brakCeluOd ?? teraz : null;
-            if (teraz - _brakCeluOd >= CzasBrakuCelu && krok.GdyBrakCelu is { } powrot
+            // A step that is done is not sent back, even while it waits to go on.
+            if (!zrobione && teraz - _brakCeluOd >= CzasBrakuCelu && krok.GdyBrakCelu is { } powrot
                 && Kroki.ToList().FindIndex(k => k.Id == powrot) is >= 0 and var wstecz)
             {
                 Wejdz(wstecz);

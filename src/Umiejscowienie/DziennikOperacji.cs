@@ -186,11 +186,11 @@ public static partial class DziennikOperacji
         {
             wynik = wynik[4..];
         }
+        wynik = wynik.Split(',')[0];	// port podaje się po przecinku, za instancją: "host\SQL,1433"
         // The instance part keeps its backslash: "(local)\SQL" becomes "PC1\SQL".
         var indeksInstancji = wynik.IndexOf('\\');
         var host = indeksInstancji < 0 ? wynik : wynik[..indeksInstancji];
         var instancja = indeksInstancji < 0 ? "" : wynik[indeksInstancji..];
-        host = host.Split(',')[0];	// port podaje się po przecinku: "host,1433"
         if (host is "." or "127.0.0.1"
             || host.Equals("(local)", StringComparison.OrdinalIgnoreCase)
             || host.Equals("localhost", StringComparison.OrdinalIgnoreCase))

@@ -146,7 +146,7 @@ public class DziennikOperacjiTesty
         var komputer = Environment.MachineName + "\\SQL";
         Assert.Equal(komputer, DziennikOperacji.NormalizujSerwer("(local)\\SQL"));
         Assert.Equal(komputer, DziennikOperacji.NormalizujSerwer("(LOCAL)\\SQL"));
-        Assert.Equal(komputer, DziennikOperacji.NormalizujSerwer("tcp:LocalHost,1433\\SQL"));
+        Assert.Equal(komputer, DziennikOperacji.NormalizujSerwer("tcp:LocalHost\\SQL,1433"));
         Assert.Equal("SRV\\SQL", DziennikOperacji.NormalizujSerwer(" SRV\\SQL "));
     }
 }
