@@ -19,7 +19,11 @@ public static partial class DziennikOperacji
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Zeltor", "RewizorSerwis", "operacje");
 
-    public static List<OperacjaUmiejscowienia> Wczytaj(Sesja sesja)
+    /// <summary>
+    /// Przy <paramref name="doZapisu"/> = true nieczytelny plik zgłasza wyjątek, żeby zapis nie nadpisał
+    /// historii, której nie udało się odczytać.
+    /// </summary>
+    public static List<OperacjaUmiejscowienia> Wczytaj(Sesja sesja, bool doZapisu = false)
     {
         // A demo session keeps its history in DaneDemo and never reads or creates the file.
         if (sesja.Demo) return DaneDemo.Historia(sesja);
@@ -27,11 +31,11 @@ public static partial class DziennikOperacji
         if (!File.Exists(sciezka)) return [];
         try
         {
-            // A file holding JSON null gives an empty list. An unreadable file is logged and also
-            // treated as empty.
+            // A file holding JSON null gives an empty list. An unreadable file is logged and, for
+            // display only, treated as empty.
             return JsonSerializer.Deserialize<List<OperacjaUmiejscowienia>>(File.ReadAllText(sciezka, Encoding.UTF8)) ?? [];
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!doZapisu)
         {
             Log.Blad($"Nie udało się odczytać dziennika operacji {sciezka}", ex);
             return [];
@@ -58,7 +62,7 @@ public static partial class DziennikOperacji
     public static void Dopisz(Sesja sesja, OperacjaUmiejscowienia operacja)
     {
         // Each append reads and rewrites the whole file. Plik runs the merge of old files first.
-        var operacje = Wczytaj(sesja);
+        var operacje = Wczytaj(sesja, doZapisu: true);
         operacje.Add(operacja);
         Zapisz(sesja, operacje);
         ZalogujSzczegoly(sesja, operacja);
@@ -84,7 +88,7 @@ public static partial class DziennikOperacji
     /// </summary>
     public static int UsunOperacjeOperatora(Sesja sesja, string operatorLogin)
     {
-        var operacje = Wczytaj(sesja);
+        var operacje = Wczytaj(sesja, doZapisu: true);
         // Logins match ignoring case. The file is rewritten only when something was removed.
         var usuniete = operacje.RemoveAll(o => o.Operator.Equals(operatorLogin, StringComparison.OrdinalIgnoreCase));
         if (usuniete > 0)
@@ -140,7 +144,7 @@ public static partial class DziennikOperacji
         }
         // The log is read again here, not taken from the caller. The stored copy and the passed
         // object are both marked.
-        var operacje = Wczytaj(sesja);
+        var operacje = Wczytaj(sesja, doZapisu: true);
         var w = operacje.FirstOrDefault(o => o.Id == operacja.Id);
         if (w is not null)
         {

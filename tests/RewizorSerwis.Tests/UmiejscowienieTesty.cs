@@ -141,6 +141,24 @@ public class DziennikOperacjiTesty
     }
 
     [Fact]
+    public void Nieczytelny_dziennik_nie_jest_nadpisywany_przy_dopisaniu()
+    {
+        var sesja = new Sesja(ProgramInsert.RewizorGT, new DaneSerwera("SRV-TEST", true), new InformacjaSerwera("", "", ""),
+            new Podmiot { Baza = "DZIENNIK_TEST", Program = ProgramInsert.RewizorGT }, new Operator("0", "TEST", ""));
+        var plik = Path.Combine(DziennikOperacji.Katalog, "SRV-TEST_DZIENNIK_TEST.json");
+        Directory.CreateDirectory(DziennikOperacji.Katalog);
+        File.WriteAllText(plik, "[{ uszkodzony");
+        try
+        {
+            Assert.Empty(DziennikOperacji.Wczytaj(sesja));
+            var operacja = DziennikOperacji.Nowa(sesja, new KontekstSprawozdania(1, Rok, 1, "Bilans", 1), RodzajOperacji.Dodanie, []);
+            Assert.ThrowsAny<System.Text.Json.JsonException>(() => DziennikOperacji.Dopisz(sesja, operacja));
+            Assert.Equal("[{ uszkodzony", File.ReadAllText(plik));
+        }
+        finally { File.Delete(plik); }
+    }
+
+    [Fact]
     public void Nazwa_serwera_nie_zalezy_od_zapisu()
     {
         var komputer = Environment.MachineName + "\\SQL";
