@@ -252,6 +252,10 @@ public partial class MainWindow : Window
             .ToList();
         if (listy.Count == 0)
         {
+            // A new request number drops a load still running for the previous report, and the run
+            // button that load disabled is enabled again.
+            ++_wczytanieList;
+            UruchomButton.IsEnabled = true;
             return;
         }
 
@@ -872,7 +876,7 @@ public partial class MainWindow : Window
     {
         return new string(nazwa.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? ' ' : c).ToArray());
     }
-    private void Zakladka_Zmiana(object sender, RoutedEventArgs e)
+    private async void Zakladka_Zmiana(object sender, RoutedEventArgs e)
     {
         // Checked on the radio button marked IsChecked="True" fires while InitializeComponent is
         // still running, before the named panels are assigned. Without this guard the handler
@@ -892,8 +896,17 @@ public partial class MainWindow : Window
         if (operacje && _wynik != null)
         {
             // The marked rows are reloaded each time the tab is entered, so changes made in tab 1
-            // are picked up.
-            _ = ZaladujUmiejscowienieAsync(_wynik);
+            // are picked up. A result without the required columns is reported, not lost.
+            try
+            {
+                await ZaladujUmiejscowienieAsync(_wynik);
+            }
+            catch (Exception wyjatek)
+            {
+                Log.Blad("Nie udało się wczytać zaznaczonych wierszy do kroku 2.", wyjatek);
+                // Shown in tab 2, because the main status line sits in the hidden tab 1.
+                ZakladkaOperacje.UstawStatus(Komunikaty.Opisz(wyjatek), true);
+            }
         }
     }
 

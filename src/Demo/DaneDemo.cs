@@ -296,9 +296,9 @@ public static class DaneDemo
                 return [new PozycjaListy("demo", parametr.Etykieta + " (demo)")];
         }
 
-        // wartosci is checked for null before lookup, and missing names yield null.
+        // wartosci is checked for null before lookup, and missing names or null values yield null.
         string? Tekst(string nazwa) =>
-            wartosci is not null && wartosci.TryGetValue(nazwa, out var wartosc) ? Convert.ToString(wartosc) : null;
+            wartosci is not null && wartosci.TryGetValue(nazwa, out var wartosc) ? wartosc?.ToString() : null;
     }
 
     /// <summary>

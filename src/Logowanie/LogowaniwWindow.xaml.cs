@@ -186,8 +186,16 @@ public partial class LogowanieWindow : Window
     /// </summary>
     private void DanePolaczenia_Zmiana()
     {
-        // Does nothing while loading or when no connection is confirmed yet.
-        if (_wczytywanie || _polaczonySerwer == null) return;
+        // Does nothing while loading, or when no connection is confirmed and nothing is running.
+        var zajety = PasekZajetosci.Visibility == Visibility.Visible;
+        if (_wczytywanie || (_polaczonySerwer == null && !zajety)) return;
+        // A connect or listing still running uses the old parameters, so it is dropped, and the
+        // busy state it would no longer clear is cleared here.
+        if (zajety)
+        {
+            NowaOperacja();
+            UstawZajetosc(false);
+        }
         _polaczonySerwer = null;
         _informacjaSerwera = null;
         WyczyscPodmioty();
@@ -205,11 +213,14 @@ public partial class LogowanieWindow : Window
     private async void Szukaj_Click(object sender, RoutedEventArgs e)
     {
         var token = NowaOperacja();
+        var pokolenie = _pokolenie;
         UstawZajetosc(true, "Szukam serwerów SQL w sieci lokalnej…");
         try
         {
             // Network discovery waits three seconds and cancels any running connect or listing.
             var znalezione = await SqlSerwery.SerweryWSieciAsync(TimeSpan.FromSeconds(3), token);
+            // A newer operation, such as picking a company, owns the status now.
+            if (pokolenie != _pokolenie) return;
             var dodane = 0;
             foreach (var serwer in znalezione)
             {
@@ -224,7 +235,11 @@ public partial class LogowanieWindow : Window
                 : $"Znaleziono serwerów: {znalezione.Count} (nowych na liście: {dodane}). Rozwiń listę „Serwer”.");
             if (dodane > 0) SerwerCombo.IsDropDownOpen = true;
         }
-        finally { UstawZajetosc(false); }
+        finally
+        {
+            if (pokolenie == _pokolenie)
+                UstawZajetosc(false);
+        }
     }
 
     private async void Podmiot_Zmiana(object sender, SelectionChangedEventArgs e)

@@ -87,6 +87,8 @@ public static class WykonawcaBiura
             if (sesja.WersjaBilansu is { } wersja && sesja.Program.PrzyFirmie()
                 && raport.Parametry.Any(p => p.Nazwa == "WersjaBilansu"))
                 param["WersjaBilansu"] = wersja.WartoscParametru(sesja.Program);
+            // Rows already in the table, so a company failing partway can take back its own.
+            var wierszyPrzed = tabela?.Rows.Count ?? 0;
 
             try
             {
@@ -133,6 +135,7 @@ public static class WykonawcaBiura
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 Log.Blad($"Raport „{raport.Nazwa}” w bazie {sesja.Podmiot.Baza} nie powiódł się.", ex);
+                while (tabela is not null && tabela.Rows.Count > wierszyPrzed) tabela.Rows.RemoveAt(wierszyPrzed);
                 podsumowanie.Add(new(sesja, 0, $"błąd: {Komunikaty.Opisz(ex)}", sw.Elapsed, new Dictionary<string, int>()));
             }
         }

@@ -162,7 +162,7 @@ namespace RewizorSerwis.Raporty
                     var wartoscPola = Convert.ToString(czytnik.GetValue(0)) ?? "";
                     // The label falls back to the value when there is no second column or it is
                     // null; a null value becomes an empty string.
-                    var etyketa = czytnik.FieldCount > 1
+                    var etyketa = czytnik.FieldCount > 1 && !czytnik.IsDBNull(1)
                         ? Convert.ToString(czytnik.GetValue(1)) ?? wartoscPola
                         : wartoscPola;
                     lista.Add(new PozycjaListy(wartoscPola, etyketa));

@@ -42,7 +42,16 @@ public static class TestBiura
         // Rewizor GT steps below.
         if (parametry.GetValueOrDefault("program")?.Equals("nexo", StringComparison.OrdinalIgnoreCase) == true)
         {
-            await TestNexoAsync(dane, bazy, parametry.GetValueOrDefault("okres") ?? "Rok 2025", raport, Wynik);
+            // As on the Rewizor GT path, an exception is recorded as a failure, so the log is still
+            // written.
+            try
+            {
+                await TestNexoAsync(dane, bazy, parametry.GetValueOrDefault("okres") ?? "Rok 2025", raport, Wynik);
+            }
+            catch (Exception cel)
+            {
+                Wynik(false, "WYJĄTEK: " + cel);
+            }
             return await ZapiszAsync(raport, ok, zle);
         }
 
@@ -153,40 +162,47 @@ public static class TestBiura
             if (podp is not null)
             {
                 var operacje = new List<(FirmaUmiejscowienia F, OperacjaUmiejscowienia Opp)>();
-                foreach (var f in new[] { a, b })
+                // The undo runs in finally, so an exception after the first write leaves no 248
+                // definition behind.
+                try
                 {
-                    // w pozostałych firmach docelowa pozycja to odpowiednik pozycji z podpowiedzi
-                    var pole = ReferenceEquals(f, a) ? podp.Pole : f.Odpowiednik(podp.Pole);
-                    Wynik(pole is not null, $"{f.Sesja.Podmiot.Baza}: pozycja {pole?.Id} {pole?.EtykietaPelna}");
-                    if (pole is null)
-                        continue;
-                    var wynikZapisu = await ZapisUmiejscowienia.DodajAsync(f.Sesja, f.Kontekst,
-                        [new NowaDefinicja("248", pole.Id, podp.Funkcja, podp.Korygujaco)]);
-                    // The operation is journaled right after the write, so the undo below can
-                    // reverse exactly the Ids that were added.
-                    var opp = DziennikOperacji.Nowa(f.Sesja, f.Kontekst, RodzajOperacji.Dodanie,
-                        wynikZapisu.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, pole.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
-                    DziennikOperacji.Dopisz(f.Sesja, opp);
-                    // Only firms that were actually written to are listed here, and only those are
-                    // undone.
-                    operacje.Add((f, opp));
-                    Wynik(wynikZapisu.Dodane.Count == 1, f.Sesja.Podmiot.Baza + ": dodano Id " + string.Join(", ", wynikZapisu.Dodane.Select(x => x.Id)));
+                    foreach (var f in new[] { a, b })
+                    {
+                        // w pozostałych firmach docelowa pozycja to odpowiednik pozycji z podpowiedzi
+                        var pole = ReferenceEquals(f, a) ? podp.Pole : f.Odpowiednik(podp.Pole);
+                        Wynik(pole is not null, $"{f.Sesja.Podmiot.Baza}: pozycja {pole?.Id} {pole?.EtykietaPelna}");
+                        if (pole is null)
+                            continue;
+                        var wynikZapisu = await ZapisUmiejscowienia.DodajAsync(f.Sesja, f.Kontekst,
+                            [new NowaDefinicja("248", pole.Id, podp.Funkcja, podp.Korygujaco)]);
+                        // The operation is built right after the write, so the undo below can
+                        // reverse exactly the Ids that were added.
+                        var opp = DziennikOperacji.Nowa(f.Sesja, f.Kontekst, RodzajOperacji.Dodanie,
+                            wynikZapisu.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, pole.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
+                        // Only firms that were actually written to are listed here, and only those are
+                        // undone, even when journaling fails.
+                        operacje.Add((f, opp));
+                        DziennikOperacji.Dopisz(f.Sesja, opp);
+                        Wynik(wynikZapisu.Dodane.Count == 1, f.Sesja.Podmiot.Baza + ": dodano Id " + string.Join(", ", wynikZapisu.Dodane.Select(x => x.Id)));
+                    }
+
+                    // raport po zmianie: obie firmy, wpis na właściwej pozycji
+                    var (_, posplowPo) = await WykonawcaBiura.WykonajAsync(bilans, praca,
+                        new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
+                    raport.AppendLine("     po zapisie: " + string.Join(", ", posplowPo.Select(x => $"{x.Nazwa} {x.Wierszy}")));
                 }
-
-                // raport po zmianie: obie firmy, wpis na właściwej pozycji
-                var (_, posplowPo) = await WykonawcaBiura.WykonajAsync(bilans, praca,
-                    new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
-                raport.AppendLine("     po zapisie: " + string.Join(", ", posplowPo.Select(x => $"{x.Nazwa} {x.Wierszy}")));
-
-                foreach (var (f, opp) in operacje)
+                finally
                 {
-                    await DziennikOperacji.CofnijAsync(f.Sesja, opp);
-                    // "TEST" is the operator code given to the sessions above. This clears the
-                    // test's journal entries after the undo.
-                    DziennikOperacji.UsunOperacjeOperatora(f.Sesja, "TEST");
-                    // After the undo, account 248 must have no definitions left in this firm.
-                    var po = await RepozytoriumSprawozdania.DefinicjeAsync(f.Sesja, f.Kontekst, "248");
-                    Wynik(po.Count == 0, f.Sesja.Podmiot.Baza + ": cofnięto, 248 bez definicji");
+                    foreach (var (f, opp) in operacje)
+                    {
+                        await DziennikOperacji.CofnijAsync(f.Sesja, opp);
+                        // "TEST" is the operator code given to the sessions above. This clears the
+                        // test's journal entries after the undo.
+                        DziennikOperacji.UsunOperacjeOperatora(f.Sesja, "TEST");
+                        // After the undo, account 248 must have no definitions left in this firm.
+                        var po = await RepozytoriumSprawozdania.DefinicjeAsync(f.Sesja, f.Kontekst, "248");
+                        Wynik(po.Count == 0, f.Sesja.Podmiot.Baza + ": cofnięto, 248 bez definicji");
+                    }
                 }
             }
         }

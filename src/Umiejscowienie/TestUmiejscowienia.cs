@@ -42,6 +42,8 @@ public static class TestUmiejscowienia
             new InformacjaSerwera("", "", ""), new Podmiot { Baza = baza, Program = ProgramInsert.RewizorGT, Zgodny = true },
             new Operator("0", "TEST", "Test automatyczny"), false);
 
+        // A journalled change not yet undone; the cleanup below undoes it when the test breaks off.
+        OperacjaUmiejscowienia? op = null;
         try
         {
             var kontekst = await RepozytoriumSprawozdania.KontekstAsync(sesja, rok, "Bilans");
@@ -71,7 +73,6 @@ public static class TestUmiejscowienia
                 raport.AppendLine("--   pominięte: 840 nie jest teraz podłączone (usunięte w programie albo w Rewizorze)");
             else
                 Sprawdz(true, "840 ma definicje: " + string.Join("; ", def840.Select(d => $"Id {d.Id} {d.Funkcja} pole {d.IdPola}")));
-            OperacjaUmiejscowienia? op = null;
             if (def840.Count >= 1)
             {
                 var usunieto = await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, def840);
@@ -120,6 +121,7 @@ public static class TestUmiejscowienia
 
             // 3. Blokada — rekord w ins_blokada (obtype 407)
             raport.AppendLine("\n== 3. Blokada definicji (symulacja otwartego okna Definiuj na innym stanowisku)");
+            WynikDodania? mimoBlokady = null;
             SqlConnection c = await RepozytoriumSprawozdania.Otworz(sesja, CancellationToken.None);
             try
             {
@@ -127,8 +129,8 @@ public static class TestUmiejscowienia
                                  $"VALUES ({kontekst.IdSprawozdania}, 0, 407, 'STANOWISKO-TEST', 'Tester (test)')");
                 try
                 {
-                    await ZapisUmiejscowienia.DodajAsync(sesja, kontekst, new[] { new NowaDefinicja("248", pola.Values.First(x => x.Definiowalne).Id, "SaldoWn", false) });
-                    Sprawdz(false, "");
+                    mimoBlokady = await ZapisUmiejscowienia.DodajAsync(sesja, kontekst, new[] { new NowaDefinicja("248", pola.Values.First(x => x.Definiowalne).Id, "SaldoWn", false) });
+                    Sprawdz(false, "zapis przeszedł mimo blokady");
                 }
                 catch (DefinicjaZablokowanaException ex) { Sprawdz(true, $"zapis odrzucony: {ex.Message}"); }
                 finally
@@ -137,6 +139,9 @@ public static class TestUmiejscowienia
                 }
             }
             finally { await c.DisposeAsync(); }
+            // A save let through despite the lock is removed once the lock is gone.
+            if (mimoBlokady != null)
+                await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, mimoBlokady.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
 
             var bezZapisu = await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kontekst, "248");
             Sprawdz(bezZapisu.Count == 0, "przy blokadzie nic nie zapisano");
@@ -163,11 +168,15 @@ public static class TestUmiejscowienia
                 var pole = (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kontekst, "030-01")).FirstOrDefault()?.IdPola
                     ?? pola.Values.First(x => x.Definiowalne).Id;
                 var dodano = await ZapisUmiejscowienia.DodajAsync(sesja, kontekst, new[] { new NowaDefinicja("030-05-01", pole, "SaldoWn", false) });
-                var po = await Statusy();
-                Sprawdz(!po.ContainsKey("030-05-01"), "030-05-01 po fizycznym podłączeniu znika z raportu");
-                Sprawdz(po.GetValueOrDefault("030-05") == "dziedziczy", $"030-05 ma status „dziedziczy” ({po.GetValueOrDefault("030-05")})");
-                Sprawdz(po.GetValueOrDefault("030") == "dziedziczy", $"030 dalej „dziedziczy” ({po.GetValueOrDefault("030")})");
-                await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, dodano.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
+                try
+                {
+                    var po = await Statusy();
+                    Sprawdz(!po.ContainsKey("030-05-01"), "030-05-01 po fizycznym podłączeniu znika z raportu");
+                    Sprawdz(po.GetValueOrDefault("030-05") == "dziedziczy", $"030-05 ma status „dziedziczy” ({po.GetValueOrDefault("030-05")})");
+                    Sprawdz(po.GetValueOrDefault("030") == "dziedziczy", $"030 dalej „dziedziczy” ({po.GetValueOrDefault("030")})");
+                }
+                // The definition is removed even when a check throws.
+                finally { await ZapisUmiejscowienia.UsunAsync(sesja, kontekst, dodano.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList()); }
                 var cofniete = await Statusy();
                 Sprawdz(cofniete.GetValueOrDefault("030-05-01") == "niepodłączone" && cofniete.GetValueOrDefault("030-05") == "niepodłączone",
                     "po cofnięciu 030-05 i 030-05-01 znów „niepodłączone”");
@@ -184,15 +193,22 @@ public static class TestUmiejscowienia
             {
                 var paczka = new[] { new NowaDefinicja("248", podpowiedz.Pole.Id, podpowiedz.Funkcja, podpowiedz.Korygujaco) };
                 var w1 = await ZapisUmiejscowienia.DodajAsync(sesja, kontekst, paczka);
-                var (lista, pominiete) = await RepozytoriumSprawozdania.DopasujDoRokuAsync(sesja, drugi, paczka);
-                var w2 = await ZapisUmiejscowienia.DodajAsync(sesja, drugi, lista);
-                Sprawdz(w1.Dodane.Count == 1 && w2.Dodane.Count == 1,
-                    $"248 zapisane w {kontekst.Rok} i w {drugi.Rok}" + (pominiete.Count > 0 ? $" (pominięte: {string.Join("; ", pominiete)})" : ""));
-                var powrot248 = await RepozytoriumSprawozdania.DefinicjeAsync(sesja, drugi, "248");
-                Sprawdz(powrot248.Count == 1, $"w roku {drugi.Rok} konto 248 ma definicję");
-                // sprzątanie: usuwamy to, co dodaliśmy, oba lata
-                foreach (var (k, w) in new[] { (kontekst, w1), (drugi, w2) })
-                    await ZapisUmiejscowienia.UsunAsync(sesja, k, w.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
+                var w2 = new WynikDodania([], []);
+                try
+                {
+                    var (lista, pominiete) = await RepozytoriumSprawozdania.DopasujDoRokuAsync(sesja, drugi, paczka);
+                    w2 = await ZapisUmiejscowienia.DodajAsync(sesja, drugi, lista);
+                    Sprawdz(w1.Dodane.Count == 1 && w2.Dodane.Count == 1,
+                        $"248 zapisane w {kontekst.Rok} i w {drugi.Rok}" + (pominiete.Count > 0 ? $" (pominięte: {string.Join("; ", pominiete)})" : ""));
+                    var powrot248 = await RepozytoriumSprawozdania.DefinicjeAsync(sesja, drugi, "248");
+                    Sprawdz(powrot248.Count == 1, $"w roku {drugi.Rok} konto 248 ma definicję");
+                }
+                finally
+                {
+                    // sprzątanie: usuwamy to, co dodaliśmy, oba lata - także po wyjątku
+                    foreach (var (k, w) in new[] { (kontekst, w1), (drugi, w2) })
+                        await ZapisUmiejscowienia.UsunAsync(sesja, k, w.Dodane.Select(d => new DefinicjaKonta(d.Id, d.Definicja.IdPola, d.Definicja.Funkcja, d.Definicja.Konto, d.Definicja.Korygujaco)).ToList());
+                }
                 bool posprzatane = (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, drugi, "248")).Count == 0
                     && (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kontekst, "248")).Count == 0;
                 Sprawdz(posprzatane, "");
@@ -213,9 +229,12 @@ public static class TestUmiejscowienia
             Sprawdz(false, "WYJĄTEK: " + ex);
         }
 
-        // Zawsze czyścimy swoje wpisy z historii, choćby test urwał się w połowie.
+        // Zawsze czyścimy swoje wpisy z historii, choćby test urwał się w połowie - najpierw
+        // cofając zmianę, której przerwany test nie zdążył cofnąć.
         try
         {
+            if (op is { CofnietaPrzez: null })
+                raport.AppendLine("\nCofnięto operację przerwanego testu: " + (await DziennikOperacji.CofnijAsync(sesja, op)).Opis);
             raport.AppendLine("\nUsunięto z historii wpisów testu: " + DziennikOperacji.UsunOperacjeOperatora(sesja, "TEST"));
         }
         catch (Exception ex) { raport.AppendLine("Nie udało się wyczyścić historii testu: " + ex.Message); }

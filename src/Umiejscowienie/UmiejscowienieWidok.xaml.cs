@@ -610,7 +610,7 @@ public partial class UmiejscowienieWidok : UserControl
         AktualizujStan();
     }
 
-    private void UstawStatus(string tekst, bool blad)
+    internal void UstawStatus(string tekst, bool blad)
     {
         StatusText.Text = tekst;
         // Each new status drops any earlier tooltip.

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 using Microsoft.Win32;
 
@@ -23,6 +24,8 @@ public sealed class ZapamietaneDane
     public Dictionary<ProgramInsert, string> Baza { get; set; } = [];
     public Dictionary<ProgramInsert, string> Operator { get; set; } = [];
     public bool Biuro { get; set; }
+    // Populated in place, so the case-insensitive comparer survives deserialization.
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, WersjaBilansu> PodmiotyBiura { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 }
