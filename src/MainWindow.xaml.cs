@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Data;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

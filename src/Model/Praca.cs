@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace RewizorSerwis.Model;
 
 /// <summary>Sprawdzanie obejmujące jeden lub więcej podmiotów (<see cref="Sesja"/>).</summary>

@@ -1,10 +1,6 @@
-using System.Collections.Generic;
 using System.Data;
-using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using RewizorSerwis.Demo;
 using RewizorSerwis.Logowanie;
 using RewizorSerwis.Model;

@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using Microsoft.Win32;
-
 namespace RewizorSerwis.Raporty {
     /// <summary>
     /// Implicit values 0 to 4 follow declaration order; reordering renumbers members.

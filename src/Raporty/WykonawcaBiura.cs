@@ -1,8 +1,6 @@
 using System.Data;
-using Microsoft.Data.SqlClient;
 using RewizorSerwis.Model;
 using RewizorSerwis.Uslugi;
-using RewizorSerwis.Raporty;
 using RewizorSerwis.Umiejscowienie;
 
 namespace RewizorSerwis.Raporty;

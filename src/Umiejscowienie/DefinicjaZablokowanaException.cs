@@ -1,5 +1,3 @@
-using System;
-
 namespace RewizorSerwis.Umiejscowienie;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using RewizorSerwis.Model;
-
 namespace RewizorSerwis.Umiejscowienie;
 
 /// <summary>

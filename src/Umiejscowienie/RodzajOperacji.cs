@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace RewizorSerwis.Umiejscowienie {
     /// <summary>
     /// Dodanie is 0, so it is the default for an unset RodzajOperacji.

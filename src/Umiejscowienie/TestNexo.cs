@@ -1,5 +1,4 @@
 using System.Text;
-using Microsoft.Data.SqlClient;
 using RewizorSerwis.Model;
 using RewizorSerwis.Raporty;
 using RewizorSerwis.Uslugi;

@@ -106,7 +106,7 @@ public static class TestPodpowiedzi
         }
 
         // The file is overwritten on every run.
-        string sciezka = Path.Combine(Uslugi.Log.Katalog, "test-podpowiedzi.txt");
+        string sciezka = Path.Combine(Log.Katalog, "test-podpowiedzi.txt");
         await File.WriteAllTextAsync(sciezka, sb.ToString(), Encoding.UTF8);
         return sciezka;
     }

@@ -1,11 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Data;
-using System.IO;
-using System.Linq;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using RewizorSerwis.Model;
 using RewizorSerwis.Raporty;
 using RewizorSerwis.Uslugi;

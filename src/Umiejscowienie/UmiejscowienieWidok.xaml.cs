@@ -1,15 +1,11 @@
-using System.Collections;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Input;
 using System.Windows.Media;
 using RewizorSerwis.Model;
 using RewizorSerwis.Uslugi;
-using Button = System.Windows.Controls.Button;
-using MessageBox = System.Windows.MessageBox;
 
 namespace RewizorSerwis.Umiejscowienie;
 

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using RewizorSerwis.Model;
 using RewizorSerwis.Uslugi;

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Text;
-using Microsoft.Data.SqlClient;
 using RewizorSerwis.Model;
 using RewizorSerwis.Raporty;
 

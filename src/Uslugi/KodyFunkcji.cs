@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace RewizorSerwis.Uslugi {
     /// <summary>
     /// Renaming a member leaves its string value, and any comparison, unchanged.
