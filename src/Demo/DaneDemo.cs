@@ -403,9 +403,8 @@ public static class DaneDemo
             throw new InvalidOperationException("Nie znaleziono roku " + rokSymbol + " (dane demonstracyjne).");
         }
         var spr = Wybierz(f, nazwaBilansu);
-        // The last argument is 1 for a balance sheet and 2 for the profit and loss statement.
         return new KontekstSprawozdania(idRoku, Lata(f.Nexo).First(r => r.Id == idRoku).Nazwa,
-            spr.Id, spr.Nazwa, spr.Bilans ? 1 : 2);
+            spr.Id, spr.Nazwa, spr.Bilans ? TypySprawozdan.Bilans : TypySprawozdan.RachunekZyskowIStrat);
     }
 
     public static IReadOnlyList<PoleSprawozdania> DrzewoPol(Sesja sesja, KontekstSprawozdania k)

@@ -10,10 +10,7 @@ public sealed record KontekstSprawozdania(
     string NazwaSprawozdania,
     int TypSprawozdania)
 {
-    /// <summary>
-    /// TypSprawozdania: 1 - bilans.
-    /// </summary>
-    public bool Bilans => TypSprawozdania == 1;
+    public bool Bilans => TypSprawozdania == TypySprawozdan.Bilans;
 
     /// <summary>
     /// Opis okresu: dla roku liczbowego z dopiskiem "rok obrotowy", w pozostałych przypadkach sama nazwa okresu.

@@ -51,10 +51,10 @@ public sealed class KontoDoNadania : INotifyPropertyChanged
     public required FirmaUmiejscowienia Firma { get; init; }
     public string Podmiot => Firma.Nazwa;
     /// Konto już należy do sprawozdania (własne lub dziedziczone) – działanie utworzyłoby dublet.
-    public bool GrozidDublowanie => Status.StartsWith("dziedziczy", StringComparison.Ordinal) || Status.StartsWith("ujęte", StringComparison.Ordinal);
+    public bool GroziDublowanie => Status.StartsWith("dziedziczy", StringComparison.Ordinal) || Status.StartsWith("ujęte", StringComparison.Ordinal);
 
     /// <summary>
-    /// With the default empty status GrozidDublowanie is false.
+    /// With the default empty status GroziDublowanie is false.
     /// </summary>
     public string Status { get; init; } = "";
     public bool Zaznaczone { get => _zaznaczone; set { if (_zaznaczone == value) return; _zaznaczone = value; Zmiana(); } }

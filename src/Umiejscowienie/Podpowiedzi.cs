@@ -99,7 +99,7 @@ public static class Podpowiedzi
         Podpowiedz? najlepszy = null;
         // Every field passing the 0.5 coverage threshold scores above zero, so the first such
         // field always replaces this starting value.
-        var najlepszyWynik = (Wynik: 0d, Wspolne: 0, Pokrycie: 0d, Lisc: false, Blisko: 0);
+        var najlepszyWynik = (Wynik: 0d, Wspolne: 0, Pokrycie: 0d, Lisc: false, Glebokosc: 0);
         foreach (var pole in pola.Values.Where(p => p.Definiowalne))
         {
             var wlasne = Slowa(pole.Etykieta).ToList();
@@ -139,16 +139,15 @@ public static class Podpowiedzi
             if (!slowa.Any(w => w.StartsWith("powiazan")) && wlasne.Concat(nadrzedne).Any(w => w.StartsWith("powiazan"))) wynik -= 0.02;
             // sąsiedztwo numeru: pozycja kont o wspólnym początku numeru wygrywa o włos
             var blisko = najblizsi.GetValueOrDefault(pole.Id);
-            // Despite its name, the last element holds the field's depth, so the final tie-breaker
-            // prefers deeper fields. Number proximity is already folded into Wynik and adds at
-            // most 0.012.
+            // The final tie-breaker prefers deeper fields. Number proximity is already folded into
+            // Wynik and adds at most 0.012.
             var kandydat = (
                 Wynik: wynik + 0.004 * Math.Min(blisko, 3),
                 Wspolne: wspolneWl.Count,
                 // etykieta w większej części pokryta nazwą konta wygrywa
                 Pokrycie: (double)wspolneWl.Count / Math.Max(1, wlasne.Count),
                 Lisc: pole.Podrzedne.All(p => !p.Definiowalne),
-                Blisko: Glebokosc(pole));
+                Glebokosc: Glebokosc(pole));
             // Lepszy is strict, so on a full tie the field met first in the dictionary's order is
             // kept.
             if (Lepszy(kandydat, najlepszyWynik))
@@ -233,14 +232,14 @@ public static class Podpowiedzi
     }
 
     /// <summary>Porównanie kandydatów: trafność (wynik) → więcej wspólnych słów → mniej nadmiaru → liść → głębsza pozycja.</summary>
-    private static bool Lepszy((double Wynik, int Wspolne, double Pokrycie, bool Lisc, int Blisko) a,
-                               (double Wynik, int Wspolne, double Pokrycie, bool Lisc, int Blisko) b)
+    private static bool Lepszy((double Wynik, int Wspolne, double Pokrycie, bool Lisc, int Glebokosc) a,
+                               (double Wynik, int Wspolne, double Pokrycie, bool Lisc, int Glebokosc) b)
     {
         if (Math.Abs(a.Wynik - b.Wynik) > 1e-9) return a.Wynik > b.Wynik;
         if (a.Wspolne != b.Wspolne) return a.Wspolne > b.Wspolne;
         if (Math.Abs(a.Pokrycie - b.Pokrycie) > 1e-9) return a.Pokrycie > b.Pokrycie;
         if (a.Lisc != b.Lisc) return a.Lisc;
-        return a.Blisko > b.Blisko;
+        return a.Glebokosc > b.Glebokosc;
     }
 
     /// <summary>Liczba poziomów nad polem (pozycja bez nadrzędnych ma głębokość 0).</summary>

@@ -108,7 +108,7 @@ internal static class RepozytoriumNexo
         if (i.Powod is { } powod) throw new InvalidOperationException(char.ToUpper(powod[0]) + powod[1..] + ".");
         var s = i.Pasujace[0];
         // An omitted balance definition means RZiS, matching the Bilans flag of the selection.
-        return new(i.IdOkresu!.Value, okres, s.Id, s.Nazwa, definicjaBilansu is null ? Konta.BilansZysków : Konta.Bilans);
+        return new(i.IdOkresu!.Value, okres, s.Id, s.Nazwa, definicjaBilansu is null ? TypySprawozdan.RachunekZyskowIStrat : TypySprawozdan.Bilans);
     }
 
     /// <summary>Drzewo pól definicji sprawozdania; numer pozycji wynika ze sposobu numerowania pola nadrzędnego.</summary>

@@ -135,23 +135,23 @@ public partial class UmiejscowienieWidok : UserControl
                 _konta.Add(k);
             }
 
-            var kolejneFirmy = _firmy.Select(NazwaGrupy).Distinct().ToList();
+            var grupy = _firmy.Select(NazwaGrupy).Distinct().ToList();
 
             // The handler is detached while the items and index are set, so Grupa_Zmiana does not
             // fire midway. PokazGrupe is called explicitly below instead.
             GrupaCombo.SelectionChanged -= Grupa_Zmiana;
-            GrupaCombo.ItemsSource = kolejneFirmy.Select(g => new ComboBoxItem
+            GrupaCombo.ItemsSource = grupy.Select(g => new ComboBoxItem
             {
                 Content = $"{g} ({_konta.Count(k => NazwaGrupy(k.Firma) == g)} kont)",
                 Tag = g
             }).ToList();
-            GrupaCombo.SelectedIndex = kolejneFirmy.Count > 0 ? 0 : -1;
+            GrupaCombo.SelectedIndex = grupy.Count > 0 ? 0 : -1;
             GrupaCombo.SelectionChanged += Grupa_Zmiana;
 
             // The report picker is hidden when all companies share one report.
-            GrupaPanel.Visibility = kolejneFirmy.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+            GrupaPanel.Visibility = grupy.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
 
-            PokazGrupe(kolejneFirmy.FirstOrDefault());
+            PokazGrupe(grupy.FirstOrDefault());
 
             // Years come from all companies and are sorted ordinally. Years of equal length sort
             // numerically, for example "2024", "2025".
@@ -224,9 +224,9 @@ public partial class UmiejscowienieWidok : UserControl
             return;
         }
 
-        var ileW = _firmy.Count(f => NazwaGrupy(f) == grupa);
+        var ileFirm = _firmy.Count(f => NazwaGrupy(f) == grupa);
         KontekstText.Text = _biuro
-            ? $"{_wzor.Kontekst.NazwaSprawozdania} · {_wzor.Kontekst.OpisRoku} · {ileW} {(ileW == 1 ? "firma" : "firm")}"
+            ? $"{_wzor.Kontekst.NazwaSprawozdania} · {_wzor.Kontekst.OpisRoku} · {ileFirm} {(ileFirm == 1 ? "firma" : "firm")}"
             : $"{_wzor.Kontekst.NazwaSprawozdania} · {_wzor.Kontekst.OpisRoku} · baza {_wzor.Sesja.Podmiot.Baza}";
         DrzewoTytul.Text = _wzor.Kontekst.NazwaSprawozdania.ToUpperInvariant();
 
@@ -312,8 +312,8 @@ public partial class UmiejscowienieWidok : UserControl
         foreach (var k in Cele())
         {
             // Konta firmy wzorcowej dostają wybraną pozycję, pozostałe - jej odpowiednik w swojej firmie.
-            var celu = k.Firma == _wzor ? pole : k.Firma.Odpowiednik(pole);
-            if (celu == null)
+            var docelowe = k.Firma == _wzor ? pole : k.Firma.Odpowiednik(pole);
+            if (docelowe == null)
             {
                 // The account's previous position is dropped, so it is no longer ready to save
                 // until assigned separately.
@@ -322,7 +322,7 @@ public partial class UmiejscowienieWidok : UserControl
                 nieznaleziono.Add(k.Podmiot + " (" + k.Konto + ")");
                 continue;
             }
-            k.Pole = celu;
+            k.Pole = docelowe;
             k.Funkcja = funkcja;
             k.Korygujaco = KorygujacoCheck.IsChecked == true;
             k.Zrodlo = "ręcznie";
@@ -346,26 +346,26 @@ public partial class UmiejscowienieWidok : UserControl
         foreach (var firma in _konta.Select(k => k.Firma).Distinct())
             nazwy[firma] = await RepozytoriumSprawozdania.NazwyKontAsync(firma.Sesja, firma.Kontekst.IdRoku);
 
-        var kontoDruisa = 0;
+        var podpowiedziane = 0;
         foreach (var k in _konta.Where(k => k.Pole == null))
         {
-            var nadrzednoy = Podpowiedzi.NumerNadrzednego(k.Konto);
+            var numerNadrzednego = Podpowiedzi.NumerNadrzednego(k.Konto);
             // Top-level accounts have no parent number, so no parent name is passed.
-            var nazwaNadrzednego = nadrzednoy != null ? nazwy[k.Firma].GetValueOrDefault(nadrzednoy) : null;
-            var celu = Podpowiedzi.PoNazwie(k.Nazwa, k.Firma.Pola, k.Konto, k.Firma.Definicje, nazwaNadrzednego);
-            if (celu is null) continue;
-            k.Pole = celu.Pole;
+            var nazwaNadrzednego = numerNadrzednego != null ? nazwy[k.Firma].GetValueOrDefault(numerNadrzednego) : null;
+            var podpowiedz = Podpowiedzi.PoNazwie(k.Nazwa, k.Firma.Pola, k.Konto, k.Firma.Definicje, nazwaNadrzednego);
+            if (podpowiedz is null) continue;
+            k.Pole = podpowiedz.Pole;
             // A suggestion never sets a function. The user must pick one before the account can be
             // saved.
             k.Funkcja = "";
             k.Korygujaco = false;
-            k.Zrodlo = "podpowiedź: " + celu.Uzasadnienie;
-            kontoDruisa++;
+            k.Zrodlo = "podpowiedź: " + podpowiedz.Uzasadnienie;
+            podpowiedziane++;
         }
 
-        var kontoBrakNazwy = _konta.Count(k => k.Pole == null);
-        UstawStatus("Podpowiedziano pozycję " + Odmiana.Konta(kontoDruisa) + ". Wybierz funkcję i sprawdź przed zapisem"
-                    + (kontoBrakNazwy > 0 ? "; " + Odmiana.Konta(kontoBrakNazwy) + " bez podpowiedzi - przypisz ręcznie." : "."), false);
+        var bezPodpowiedzi = _konta.Count(k => k.Pole == null);
+        UstawStatus("Podpowiedziano pozycję " + Odmiana.Konta(podpowiedziane) + ". Wybierz funkcję i sprawdź przed zapisem"
+                    + (bezPodpowiedzi > 0 ? "; " + Odmiana.Konta(bezPodpowiedzi) + " bez podpowiedzi - przypisz ręcznie." : "."), false);
     }
 
     private async void Zapisz_Click(object sender, RoutedEventArgs e)
@@ -377,7 +377,7 @@ public partial class UmiejscowienieWidok : UserControl
         var poFirmach = gotowe.GroupBy(k => k.Firma).ToList();
 
         var ostrzezenia = new List<string>();
-        var dublowane = gotowe.Where(k => k.GrozidDublowanie).ToList();
+        var dublowane = gotowe.Where(k => k.GroziDublowanie).ToList();
         if (dublowane.Count > 0)
             ostrzezenia.Add($"UWAGA: {dublowane.Count} {(dublowane.Count == 1 ? "konto jest" : "kont jest")} już liczone w sprawozdaniu "
                             + $"({string.Join(", ", dublowane.Take(6).Select(k => (_biuro ? k.Podmiot + ": " : "") + k.Konto + " - " + k.Status))}{(dublowane.Count > 6 ? ", …" : "")}). "
@@ -410,7 +410,7 @@ public partial class UmiejscowienieWidok : UserControl
         var opisLat = zLatami ? " oraz w latach następnych (" + string.Join(", ", LataDostepne()) + ")" : "";
 
         var wiersze = gotowe.OrderBy(k => k.Podmiot).ThenBy(k => k.Konto, StringComparer.Ordinal)
-            .Select(k => $"{(k.GrozidDublowanie ? "⚠ " : "")}{(_biuro ? k.Podmiot + "  ·  " : "")}{k.Konto}  →  {k.Pole!.Sciezka}  ·  {Funkcje.Nazwa(k.Funkcja)}{(k.Korygujaco ? " (korygująco)" : "")}");
+            .Select(k => $"{(k.GroziDublowanie ? "⚠ " : "")}{(_biuro ? k.Podmiot + "  ·  " : "")}{k.Konto}  →  {k.Pole!.Sciezka}  ·  {Funkcje.Nazwa(k.Funkcja)}{(k.Korygujaco ? " (korygująco)" : "")}");
         var ostrzezenie = ostrzezenia.Count == 0 ? null : string.Join("\n\n", ostrzezenia);
 
         PotwierdzenieOkno okno;
@@ -543,8 +543,8 @@ public partial class UmiejscowienieWidok : UserControl
         // company's loaded tree, even for later years, and is empty when the id is not in it.
         if (wynik.Dodane.Count > 0)
             DziennikOperacji.Dopisz(firma.Sesja, DziennikOperacji.Nowa(firma.Sesja, rok, RodzajOperacji.Dodanie,
-                wynik.Dodane.Select(d => new WierszDziennika(d.Item1, d.Item2.Konto, d.Item2.IdPola,
-                    firma.Pola.GetValueOrDefault(d.Item2.IdPola)?.Sciezka ?? "", d.Item2.Funkcja, d.Item2.Korygujaco))));
+                wynik.Dodane.Select(d => new WierszDziennika(d.Id, d.Definicja.Konto, d.Definicja.IdPola,
+                    firma.Pola.GetValueOrDefault(d.Definicja.IdPola)?.Sciezka ?? "", d.Definicja.Funkcja, d.Definicja.Korygujaco))));
         return wynik;
     }
 
@@ -629,5 +629,5 @@ public partial class UmiejscowienieWidok : UserControl
     /// line.
     /// </summary>
     public static IReadOnlyList<FunkcjaNaLiscie> ListaFunkcji { get; } =
-        Funkcje.Wszystkie.Select(f => new FunkcjaNaLiscie(f.Item1, f.Item2)).ToList();
+        Funkcje.Wszystkie.Select(f => new FunkcjaNaLiscie(f.Kod, f.Nazwa)).ToList();
 }

@@ -1,8 +1,8 @@
 namespace RewizorSerwis.Umiejscowienie;
 
 /// <summary>Typy sprawozdania (<see cref="KontekstSprawozdania.TypSprawozdania"/>).</summary>
-internal static class Konta
+internal static class TypySprawozdan
 {
     public const int Bilans = 1;
-    public const int BilansZysków = 2;
+    public const int RachunekZyskowIStrat = 2;
 }
