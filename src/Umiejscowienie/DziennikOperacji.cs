@@ -139,7 +139,7 @@ public static partial class DziennikOperacji
                 operacja.Wiersze.Select(w => new NowaDefinicja(w.Konto, w.IdPola, w.Funkcja, w.Korygujaco)).ToList(),
                 ct);
             odwrotna = Nowa(sesja, k, RodzajOperacji.Dodanie,
-                dodanie.Dodane.Select(d => operacja.Wiersze.First(w => w.Konto == d.Item2.Konto && w.IdPola == d.Item2.IdPola && w.Funkcja == d.Item2.Funkcja && w.Korygujaco == d.Item2.Korygujaco) with { Id = d.Item1 }),
+                dodanie.Dodane.Select(d => operacja.Wiersze.First(w => w.Konto == d.Definicja.Konto && w.IdPola == d.Definicja.IdPola && w.Funkcja == d.Definicja.Funkcja && w.Korygujaco == d.Definicja.Korygujaco) with { Id = d.Id }),
                 cofa: operacja.Id);
         }
         // The log is read again here, not taken from the caller. The stored copy and the passed

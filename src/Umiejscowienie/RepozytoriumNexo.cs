@@ -114,7 +114,7 @@ internal static class RepozytoriumNexo
     /// <summary>Drzewo pól definicji sprawozdania; numer pozycji wynika ze sposobu numerowania pola nadrzędnego.</summary>
     public static async Task<IReadOnlyList<PoleSprawozdania>> DrzewoPolAsync(SqlConnection polaczenie, KontekstSprawozdania k, CancellationToken ct)
     {
-        var wszystkie = new List<(PoleSprawozdania Pole, int? Rodzic, int SposobNumerowaniaDzieci, bool NieNumeruj, bool UszczegolowienieTytuł)>();
+        var wszystkie = new List<(PoleSprawozdania Pole, int? Rodzic, int SposobNumerowaniaDzieci, bool NieNumeruj, bool UszczegolowienieTytul)>();
         await using (var cmd = polaczenie.CreateCommand())
         {
             cmd.CommandText = """
@@ -226,7 +226,7 @@ internal static class RepozytoriumNexo
             // jedyne ze struktury, inaczej o tej samej nazwie, inaczej jedyne z podłączeniami
             int? idSprawozdania = liczba == 1 ? r.GetInt32(3)
                 : !r.IsDBNull(4) ? r.GetInt32(4)
-                : r.IsDBNull(5) ? (int?)null : r.GetInt32(5);
+                : r.IsDBNull(5) ? null : r.GetInt32(5);
             string? powod = null;
             if (liczba == 0) powod = $"w okresie {rok} nie ma definicji składników ze struktury „{nazwaDefinicji}”";
             else if (idSprawozdania is null)
@@ -252,15 +252,15 @@ internal static class RepozytoriumNexo
         {
             await using var cmd = polaczenie.CreateCommand();
             cmd.Transaction = tx;
-            var params_ = partia.Select((_, i) => "@k" + i).ToList();
+            var nazwyParametrow = partia.Select((_, i) => "@k" + i).ToList();
             cmd.CommandText = $@"
 SELECT d.PelnyNumer, d.Id, CAST(CASE WHEN d.Kartoteka_Id IS NULL THEN 0 ELSE 1 END AS bit), ISNULL(s.Typ, 0)
 FROM   ModelDanychContainer.DefinicjeKontKsiegowych d
        JOIN ModelDanychContainer.DefinicjeKontKsiegowych s ON s.Id = COALESCE(d.KontoSyntetyczne_Id, d.Id)
-WHERE  d.OkresObrachunkowy_Id = @okres AND d.PelnyNumer IN ({string.Join(",", params_)})
+WHERE  d.OkresObrachunkowy_Id = @okres AND d.PelnyNumer IN ({string.Join(",", nazwyParametrow)})
 ORDER BY CASE WHEN d.Kartoteka_Id IS NULL THEN 0 ELSE 1 END DESC, d.Id DESC";
             cmd.Parameters.AddWithValue("@okres", idOkresu);
-            for (int i = 0; i < partia.Length; i++) cmd.Parameters.AddWithValue(params_[i], partia[i]);
+            for (int i = 0; i < partia.Length; i++) cmd.Parameters.AddWithValue(nazwyParametrow[i], partia[i]);
             await using var r = await cmd.ExecuteReaderAsync(ct);
             // Rows arrive with card-indexed accounts first, then by falling Id, and each later row
             // overwrites the key. So for a given number, the non-card row with the lowest Id
@@ -290,7 +290,7 @@ ORDER BY CASE WHEN d.Kartoteka_Id IS NULL THEN 0 ELSE 1 END DESC, d.Id DESC";
     }
 
     private static void Numeruj(IReadOnlyList<PoleSprawozdania> dzieci, int sposob,
-        Dictionary<int, (PoleSprawozdania Pole, int? Rodzic, int SposobNumerowaniaDzieci, bool NieNumeruj, bool UszczegolowienieTytuł)> poId)
+        Dictionary<int, (PoleSprawozdania Pole, int? Rodzic, int SposobNumerowaniaDzieci, bool NieNumeruj, bool UszczegolowienieTytul)> poId)
     {
         int n = 0;
         foreach (var pole in dzieci)
@@ -299,9 +299,9 @@ ORDER BY CASE WHEN d.Kartoteka_Id IS NULL THEN 0 ELSE 1 END DESC, d.Id DESC";
             // Specification and unnumbered fields do not advance the counter, so the siblings
             // after them keep consecutive numbers. A specification gets a dash unless its label
             // already starts with '-'.
-            if (w.UszczegolowienieTytuł || w.NieNumeruj)
+            if (w.UszczegolowienieTytul || w.NieNumeruj)
             {
-                pole.Numer = w.UszczegolowienieTytuł && !pole.Etykieta.StartsWith('-') ? "–" : "";
+                pole.Numer = w.UszczegolowienieTytul && !pole.Etykieta.StartsWith('-') ? "–" : "";
                 Numeruj(pole.Podrzedne, w.SposobNumerowaniaDzieci, poId);
                 continue;
             }

@@ -59,7 +59,7 @@ public static class RepozytoriumSprawozdania
         }
         // Convert accepts any numeric column type for sf_Typ.
         return new KontekstSprawozdania(r.GetInt32(0), r.GetString(1), r.GetInt32(2), r.GetString(3),
-            System.Convert.ToInt32(r.GetValue(4)));
+            Convert.ToInt32(r.GetValue(4)));
     }
 
     /// <summary>Drzewo widocznych w roku kursora pól. Numer wydrukowany wyliczany kodem
@@ -106,8 +106,8 @@ public static class RepozytoriumSprawozdania
             {
                 pola.Add(new PoleSprawozdania
                 {
-                    Id = r.GetInt32(0), Poziom = System.Convert.ToInt32(r.GetValue(1)),
-                    Kolejnosc = System.Convert.ToInt32(r.GetValue(2)), Etykieta = r.GetString(3).Trim(),
+                    Id = r.GetInt32(0), Poziom = Convert.ToInt32(r.GetValue(1)),
+                    Kolejnosc = Convert.ToInt32(r.GetValue(2)), Etykieta = r.GetString(3).Trim(),
                     Definiowalne = r.GetBoolean(4),
                 });
             }
@@ -150,7 +150,7 @@ public static class RepozytoriumSprawozdania
         cmd.Parameters.AddWithValue("@spr", k.IdSprawozdania);
         cmd.Parameters.AddWithValue("@rok", k.IdRoku);
         // DBNull makes "@konto IS NULL" true, which disables the account filter.
-        cmd.Parameters.AddWithValue("@konto", (object?)konto ?? System.DBNull.Value);
+        cmd.Parameters.AddWithValue("@konto", (object?)konto ?? DBNull.Value);
 
         var wynik = new List<DefinicjaKonta>();
         await using (var r = await cmd.ExecuteReaderAsync(ct))
@@ -194,7 +194,7 @@ public static class RepozytoriumSprawozdania
         await using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
         {
-            var roczny = r.IsDBNull(2) ? 0 : System.Convert.ToInt32(r.GetValue(2));
+            var roczny = r.IsDBNull(2) ? 0 : Convert.ToInt32(r.GetValue(2));
             // Only non-balance reports are checked against the year's variant, so balance sheets
             // are never skipped here. A null variant maps to 0.
             bool zlyWariant = !k.Bilans && roczny != k.IdSprawozdania;
@@ -243,22 +243,22 @@ public static class RepozytoriumSprawozdania
 
         var zgodne = new List<NowaDefinicja>();
         var pominiete = new List<string>();
-        foreach (var defnicja in nowe)
+        foreach (var definicja in nowe)
         {
             // A missing account is reported before a hidden field, so each skipped definition gets
             // exactly one reason. Matching against the year's accounts is ordinal and exact, with
             // no trimming of the input account.
-            if (!konta.Contains(defnicja.Konto))
+            if (!konta.Contains(definicja.Konto))
             {
-                pominiete.Add(defnicja.Konto + ": brak konta w planie kont roku " + k.Rok);
+                pominiete.Add(definicja.Konto + ": brak konta w planie kont roku " + k.Rok);
             }
-            else if (ukryte.Contains(defnicja.IdPola))
+            else if (ukryte.Contains(definicja.IdPola))
             {
-                pominiete.Add(defnicja.Konto + ": pozycja ukryta w roku " + k.Rok);
+                pominiete.Add(definicja.Konto + ": pozycja ukryta w roku " + k.Rok);
             }
             else
             {
-                zgodne.Add(defnicja);
+                zgodne.Add(definicja);
             }
         }
 
@@ -324,7 +324,7 @@ public static class RepozytoriumSprawozdania
         return wynik;
     }
 
-    internal static bool Nexo(Sesja sesja) => LiniaProgramuRozszerzenia.Linia(sesja.Program) == LiniaProgramu.Nexo;
+    internal static bool Nexo(Sesja sesja) => sesja.Program.Linia() == LiniaProgramu.Nexo;
 
     internal static Task<SqlConnection> Otworz(Sesja sesja, CancellationToken ct)
         => SqlSerwery.OtworzAsync(sesja.Serwer, sesja.Podmiot.Baza, sesja.WeryfikujCertyfikat, ct);
@@ -337,7 +337,7 @@ public static class RepozytoriumSprawozdania
         var korzenie = new List<PoleSprawozdania>();
         var stos = new List<PoleSprawozdania>();
         var licznik = new Dictionary<PoleSprawozdania, int>();
-        var roboczy = 0;
+        var licznikKorzeni = 0;
         foreach (var p in pola)
         {
             // The stack holds the path from a root to the previous field. Popping every entry
@@ -354,14 +354,14 @@ public static class RepozytoriumSprawozdania
             if (rodzic is null)
             {
                 korzenie.Add(p);
-                n = ++roboczy;
+                n = ++licznikKorzeni;
             }
             else
             {
                 p.Nadrzedne = rodzic;
                 rodzic.Podrzedne.Add(p);
                 // Each parent has its own child counter, so numbering restarts at 1 under every
-                // parent. Roots count separately in roboczy.
+                // parent. Roots count separately in licznikKorzeni.
                 n = licznik[rodzic] = licznik.GetValueOrDefault(rodzic) + 1;
             }
 
@@ -371,10 +371,10 @@ public static class RepozytoriumSprawozdania
             var z = p.Poziom - 1 < prefiks.Length ? prefiks[p.Poziom - 1] : ' ';
             p.Numer = z switch
             {
-                'A' => $"{(char)(65 + n - 1)}.",
+                'A' => $"{(char)('A' + n - 1)}.",
                 'I' => Rzymska(n) + ".",
                 '1' => $"{n}.",
-                'a' => $"{(char)(97 + n - 1)})",
+                'a' => $"{(char)('a' + n - 1)})",
                 '-' => "–",
                 _ => "",
             };

@@ -36,7 +36,7 @@ internal static class ZapisNexo {
         }
 
         await using var polaczenie = await RepozytoriumSprawozdania.Otworz(sesja, ct);
-        await using var tx = (SqlTransaction)await polaczenie.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, ct);
+        await using var tx = (SqlTransaction)await polaczenie.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
         try {
             await SprawdzBlokadeAsync(polaczenie, tx, k.IdSprawozdania, ct);
 
@@ -73,15 +73,15 @@ internal static class ZapisNexo {
             var istniejace = (await RepozytoriumNexo.DefinicjeAsync(polaczenie, tx, k, null, ct))
                 .Select(d => (d.IdPola, d.Funkcja, d.Konto, d.Korygujaco)).ToHashSet();
 
-            var recznie = new List<NowaDefinicja>();
+            var doZapisu = new List<NowaDefinicja>();
             var duplikaty = new List<NowaDefinicja>();
             // HashSet.Add returns false for a path already stored or already queued earlier in
             // this same request, so both resubmitted entries and repeats within one list land in
             // duplikaty and are never inserted.
-            foreach (var n in nowe) (istniejace.Add((n.IdPola, n.Funkcja, n.Konto, n.Korygujaco)) ? recznie : duplikaty).Add(n);
+            foreach (var n in nowe) (istniejace.Add((n.IdPola, n.Funkcja, n.Konto, n.Korygujaco)) ? doZapisu : duplikaty).Add(n);
 
             var dodane = new List<(int Id, NowaDefinicja N)>();
-            if (recznie.Count > 0) {
+            if (doZapisu.Count > 0) {
                 // The header is only marked when at least one row will be inserted. The mark is
                 // inside the transaction, so it is undone together with the inserts on any
                 // failure.
@@ -98,7 +98,7 @@ internal static class ZapisNexo {
                     kolejnosc = Convert.ToInt32(await c.ExecuteScalarAsync(ct));
                 }
 
-                foreach (var n in recznie) {
+                foreach (var n in doZapisu) {
                     await using var c = Polecenie(polaczenie, tx, """
                         INSERT ModelDanychContainer.SkladnikiPolSprawozdanFinansowych2
                               (SprawozdanieId, DefinicjaId, Funkcja, DefinicjaKontaKsiegowegoId, Plus, Parametry, MaElementyKartotek, Kolejnosc, MaKolumny)
@@ -147,7 +147,7 @@ internal static class ZapisNexo {
                     $"Podłączenia {d.Konto} z funkcją spoza listy programu nie usuwamy - zrób to w Rewizorze nexo.");
 
         await using var polaczenie = await RepozytoriumSprawozdania.Otworz(sesja, ct);
-        await using var tx = (SqlTransaction)await polaczenie.BeginTransactionAsync(System.Data.IsolationLevel.ReadCommitted, ct);
+        await using var tx = (SqlTransaction)await polaczenie.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct);
         try {
             await SprawdzBlokadeAsync(polaczenie, tx, k.IdSprawozdania, ct);
             var usuniete = new List<DefinicjaKonta>();
@@ -217,8 +217,8 @@ internal static class ZapisNexo {
     private static async Task OznaczZmianeAsync(SqlConnection polaczenie, SqlTransaction tx, int idSprawozdania, Sesja sesja, CancellationToken ct) {
         // With an operator id that does not parse as a GUID, only the change time is written. The
         // name and id parameters are still added but that SQL does not use them.
-        var idOperatora = Guid.TryParse(sesja.Operator.Id, out var guid);
-        await using var cmd = Polecenie(polaczenie, tx, idOperatora ? """
+        var maIdOperatora = Guid.TryParse(sesja.Operator.Id, out var guid);
+        await using var cmd = Polecenie(polaczenie, tx, maIdOperatora ? """
             UPDATE ne SET Zmieniono = SYSDATETIMEOFFSET(), ZmienionoOperatorNazwa = @nazwa, ZmienionoOperatorId = @id
             FROM   ModelDanychContainer.NaglowkiEncji ne
                    JOIN ModelDanychContainer.SprawozdaniaFinansowe2 s ON s.Naglowek_Id = ne.Id
@@ -233,7 +233,7 @@ internal static class ZapisNexo {
         // The name is cut to fit the 32-character parameter. A 40-character name keeps its first
         // 32 characters.
         cmd.Parameters.Add("@nazwa", SqlDbType.NVarChar, 32).Value = nazwa.Length > 32 ? nazwa[..32] : nazwa;
-        cmd.Parameters.Add("@id", SqlDbType.UniqueIdentifier).Value = idOperatora ? guid : DBNull.Value;
+        cmd.Parameters.Add("@id", SqlDbType.UniqueIdentifier).Value = maIdOperatora ? guid : DBNull.Value;
         cmd.Parameters.AddWithValue("@spr", idSprawozdania);
         // Exactly one header row must change. Anything else throws and the caller rolls back the
         // whole transaction.

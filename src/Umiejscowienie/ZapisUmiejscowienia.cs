@@ -82,25 +82,25 @@ public static class ZapisUmiejscowienia
                 var istniejace = await RepozytoriumSprawozdania.KontaRokuAsync(polaczenie, tx, k.IdRoku,
                     nowe.Select(static n => n.Konto), ct);
                 // Distinct lists each missing account once in the message.
-                var niewaliczone = nowe.Select(static n => n.Konto).Distinct().Where(nr => !istniejace.Contains(nr)).ToList();
-                if (niewaliczone.Count > 0)
+                var brakujace = nowe.Select(static n => n.Konto).Distinct().Where(nr => !istniejace.Contains(nr)).ToList();
+                if (brakujace.Count > 0)
                 {
                     throw new InvalidOperationException(
-                        $"Konta nie ma w planie kont roku {k.Rok}: {string.Join(", ", niewaliczone)}.");
+                        $"Konta nie ma w planie kont roku {k.Rok}: {string.Join(", ", brakujace)}.");
                 }
 
                 // Duplikaty sprawdzane w tej samej transakcji — względem istniejących i w obrębie nowych.
-                var kats = await RepozytoriumSprawozdania.DefinicjeAsync(polaczenie, tx, k, null, ct);
-                var istniejaceDef = kats.Select(static d => (d.IdPola, d.Funkcja, d.Konto, d.Korygujaco)).ToHashSet();
+                var definicje = await RepozytoriumSprawozdania.DefinicjeAsync(polaczenie, tx, k, null, ct);
+                var istniejaceDef = definicje.Select(static d => (d.IdPola, d.Funkcja, d.Konto, d.Korygujaco)).ToHashSet();
                 var doZapisu = new List<NowaDefinicja>();
                 var duplikaty = new List<NowaDefinicja>();
                 foreach (var n in nowe)
                 {
-                    var kl = (n.IdPola, n.Funkcja, n.Konto, n.Korygujaco);
+                    var klucz = (n.IdPola, n.Funkcja, n.Konto, n.Korygujaco);
                     // HashSet.Add returns false both for rows already in the database and for a
                     // repeat earlier in this batch. The first occurrence is written and later ones
                     // go to duplicates.
-                    if (istniejaceDef.Add(kl))
+                    if (istniejaceDef.Add(klucz))
                     {
                         doZapisu.Add(n);
                     }
@@ -152,13 +152,13 @@ public static class ZapisUmiejscowienia
                     kontrola.Parameters.AddWithValue("@od", pierwszeId);
                     // Upper bound of the allocated range, for example 500 + 3 - 1 = 502.
                     kontrola.Parameters.AddWithValue("@do", pierwszeId + doZapisu.Count - 1);
-                    var co = (int)(await kontrola.ExecuteScalarAsync(ct))!;
+                    var zapisanych = (int)(await kontrola.ExecuteScalarAsync(ct))!;
                     // The count covers the whole id range, so a row with one of these ids that is
                     // missing or absent is caught before commit.
-                    if (co != doZapisu.Count)
+                    if (zapisanych != doZapisu.Count)
                     {
                         throw new InvalidOperationException(
-                            $"Kontrola po zapisie: {co} zamiast {doZapisu.Count} wierszy - zmiany wycofane.");
+                            $"Kontrola po zapisie: {zapisanych} zamiast {doZapisu.Count} wierszy - zmiany wycofane.");
                     }
                 }
 
