@@ -24,15 +24,15 @@ public static class EksportXlsx
         if (podsumowanie is not null)
             ArkuszPodsumowania(skoroszyt, podsumowanie, metryka);
         // The split needs a p_baza column; without it, everything goes on one sheet.
-        if (arkuszNaFirme && wynik.Tabela.Columns.Contains("p_baza"))
+        if (arkuszNaFirme && wynik.Tabela.Columns.Contains(WykonawcaBiura.KolumnaBazy))
         {
             // These identity columns are dropped because the sheet name and the footer line
             // already carry them.
-            var kolumny = wynik.Kolumny.Where(k => k.Nazwa is not ("p_podmiot" or "p_nip" or "p_baza")).ToList();
+            var kolumny = wynik.Kolumny.Where(k => k.Nazwa is not (WykonawcaBiura.KolumnaPodmiotu or WykonawcaBiura.KolumnaNip or WykonawcaBiura.KolumnaBazy)).ToList();
             var uzyte = new HashSet<string>(skoroszyt.Worksheets.Select(w => w.Name), StringComparer.OrdinalIgnoreCase);
             // Grouping is by company and database together, so one company in two databases gets
             // two sheets.
-            foreach (var grupa in wiersze.GroupBy(w => (Podmiot: Convert.ToString(w["p_podmiot"]) ?? "", Baza: Convert.ToString(w["p_baza"]) ?? "")))
+            foreach (var grupa in wiersze.GroupBy(w => (Podmiot: Convert.ToString(w[WykonawcaBiura.KolumnaPodmiotu]) ?? "", Baza: Convert.ToString(w[WykonawcaBiura.KolumnaBazy]) ?? "")))
             {
                 // Falls back to the database name when the company name is empty.
                 var nazwa = UnikalnaNazwa(NazwaArkusza(grupa.Key.Podmiot.Length > 0 ? grupa.Key.Podmiot : grupa.Key.Baza), uzyte);

@@ -23,8 +23,8 @@ public static class WykonawcaBiura
     /// Lista wartości parametru zebrana ze wszystkich firm, bez powtórzeń.
     /// Firmy, w których lista jest niedostępna, są pomijane.
     /// </summary>
-    public static async Task<IReadOnlyList<PozycjaListy>> ListaAsync(ParametrRaportu  parametr,
-        RewizorSerwis.Model.Praca praca, CancellationToken ct,
+    public static async Task<IReadOnlyList<PozycjaListy>> ListaAsync(ParametrRaportu parametr,
+        Praca praca, CancellationToken ct,
         IReadOnlyDictionary<string, object>? wartosci = null)
     {
         var wynik = new List<PozycjaListy>();
@@ -35,14 +35,14 @@ public static class WykonawcaBiura
             {
                 // Each company gets its own copy, so one company's statement version never leaks
                 // into the caller's values or into the next company.
-                var pod = new Dictionary<string, object>(wartosci ?? new Dictionary<string, object>());
+                var wartosciFirmy = new Dictionary<string, object>(wartosci ?? new Dictionary<string, object>());
                 if (parametr.ZapytanieListy.Contains("@WersjaBilansu", StringComparison.OrdinalIgnoreCase)
                     && sesja.Program.PrzyFirmie())
-                    pod["WersjaBilansu"] = sesja.WersjaBilansu.GetValueOrDefault().WartoscParametru(sesja.Program);
+                    wartosciFirmy["WersjaBilansu"] = sesja.WersjaBilansu.GetValueOrDefault().WartoscParametru(sesja.Program);
                 // Entries with an empty or "*" value mean "use the company's own setting". Only
                 // the label text before ':' from the first such entry is kept. Other values are
                 // deduplicated by value, and the first company's label wins.
-                foreach (var pozycja in await WykonawcaRaportu.ListaAsync(parametr, sesja, ct, pod))
+                foreach (var pozycja in await WykonawcaRaportu.ListaAsync(parametr, sesja, ct, wartosciFirmy))
                     if (pozycja.Wartosc is "" or "*")
                         wedlugParametrow ??= pozycja.Etykieta.Split(':')[0].Trim();
                     else if (wynik.All(x => x.Wartosc != pozycja.Wartosc))
@@ -62,7 +62,7 @@ public static class WykonawcaBiura
     }
 
     public static async Task<(WynikRaportu, IReadOnlyList<WynikPodmiotu>)> WykonajAsync(
-        DefinicjaRaportu raport, RewizorSerwis.Model.Praca praca,
+        DefinicjaRaportu raport, Praca praca,
         IReadOnlyDictionary<string, object> parametry, IProgress<string>? postep, CancellationToken ct)
     {
         var stoper = System.Diagnostics.Stopwatch.StartNew();
@@ -81,10 +81,10 @@ public static class WykonawcaBiura
 
             // This copy is made per company for the same reason: the statement version set below
             // must not carry over to later companies.
-            var param = new Dictionary<string, object>(parametry);
+            var parametryFirmy = new Dictionary<string, object>(parametry);
             if (sesja.WersjaBilansu is { } wersja && sesja.Program.PrzyFirmie()
                 && raport.Parametry.Any(p => p.Nazwa == "WersjaBilansu"))
-                param["WersjaBilansu"] = wersja.WartoscParametru(sesja.Program);
+                parametryFirmy["WersjaBilansu"] = wersja.WartoscParametru(sesja.Program);
             // Rows already in the table, so a company failing partway can take back its own.
             var wierszyPrzed = tabela?.Rows.Count ?? 0;
 
@@ -92,12 +92,12 @@ public static class WykonawcaBiura
             {
                 // Skipped companies appear in the summary with zero rows and the reason, and add
                 // nothing to the table.
-                if (await SprawdzPodmiotAsync(raport, sesja, param, ct) is { } powod)
+                if (await SprawdzPodmiotAsync(raport, sesja, parametryFirmy, ct) is { } powod)
                 {
                     podsumowanie.Add(new(sesja, 0, powod, sw.Elapsed, new Dictionary<string, int>()));
                     continue;
                 }
-                var wynik = await WykonawcaRaportu.WykonajAsync(raport, sesja, param, ct);
+                var wynik = await WykonawcaRaportu.WykonajAsync(raport, sesja, parametryFirmy, ct);
                 // One truncated company marks the whole merged result as truncated.
                 obciety |= wynik.Obciety;
 
@@ -111,14 +111,14 @@ public static class WykonawcaBiura
 
                 foreach (DataRow zrodlo in wynik.Tabela.Rows)
                 {
-                    var rzad = tabela.NewRow();
-                    rzad[WynikRaportu.KolumnaZaznaczenia] = false;
-                    rzad[KolumnaPodmiotu] = nazwa;
-                    rzad[KolumnaNip] = sesja.Podmiot.Nip;
-                    rzad[KolumnaBazy] = sesja.Podmiot.Baza;
+                    var wiersz = tabela.NewRow();
+                    wiersz[WynikRaportu.KolumnaZaznaczenia] = false;
+                    wiersz[KolumnaPodmiotu] = nazwa;
+                    wiersz[KolumnaNip] = sesja.Podmiot.Nip;
+                    wiersz[KolumnaBazy] = sesja.Podmiot.Baza;
                     foreach (var k in wynik.Kolumny)
-                        if (tabela.Columns.Contains(k.Nazwa)) rzad[k.Nazwa] = zrodlo[k.Nazwa];
-                    tabela.Rows.Add(rzad);
+                        if (tabela.Columns.Contains(k.Nazwa)) wiersz[k.Nazwa] = zrodlo[k.Nazwa];
+                    tabela.Rows.Add(wiersz);
 
                     if (kolumnaStatusu is not null)
                     {
@@ -165,20 +165,20 @@ public static class WykonawcaBiura
     /// Firmy bez wymaganego roku obrotowego albo wariantu sprawozdania zostają pominięte;
     /// zwraca powód pominięcia albo null.
     /// </summary>
-    private static async Task<string?> SprawdzPodmiotAsync(DefinicjaRaportu raport, RewizorSerwis.Model.Sesja sesja,
-        IReadOnlyDictionary<string, object> param, CancellationToken ct)
+    private static async Task<string?> SprawdzPodmiotAsync(DefinicjaRaportu raport, Sesja sesja,
+        IReadOnlyDictionary<string, object> parametryFirmy, CancellationToken ct)
     {
         // Demo sessions are never checked and need no connection.
         if (sesja.Demo) return null;
         // The path is chosen by whether a statement version was supplied, not by the program line.
-        var nexo = param.ContainsKey("WersjaBilansu");
+        var bilans = parametryFirmy.ContainsKey("WersjaBilansu");
         await using var polaczenie = await SqlSerwery.OtworzAsync(sesja.Serwer, sesja.Podmiot.Baza, sesja.WeryfikujCertyfikat, ct);
         await using var zapytanie = polaczenie.CreateCommand();
         zapytanie.CommandTimeout = 30;
         if (sesja.Program.Linia() == LiniaProgramu.GtNavireo)
         {
-            var rok = Convert.ToString(param.GetValueOrDefault("RokObrotowy")) ?? "";
-            zapytanie.CommandText = nexo
+            var rok = Convert.ToString(parametryFirmy.GetValueOrDefault("RokObrotowy")) ?? "";
+            zapytanie.CommandText = bilans
                 ? """
                   SELECT (SELECT COUNT(*) FROM dbo.pd_RokObrotowy WHERE robr_Symbol = @rok),
                          (SELECT COUNT(*) FROM dbo.sf_Sprawozdanie WHERE sf_Typ = 1 AND sf_Nazwa = @spr)
@@ -190,21 +190,21 @@ public static class WykonawcaBiura
                   """;
             zapytanie.Parameters.AddWithValue("@rok", rok);
             // Added for both queries; the second query does not reference it.
-            zapytanie.Parameters.AddWithValue("@spr", Convert.ToString(param.GetValueOrDefault("WersjaBilansu")) ?? "");
-            await using var czytanie = await zapytanie.ExecuteReaderAsync(ct);
+            zapytanie.Parameters.AddWithValue("@spr", Convert.ToString(parametryFirmy.GetValueOrDefault("WersjaBilansu")) ?? "");
+            await using var czytnik = await zapytanie.ExecuteReaderAsync(ct);
             // Both queries are made of scalar subqueries, so there is always exactly one row.
-            await czytanie.ReadAsync(ct);
-            if (czytanie.GetInt32(0) == 0)
+            await czytnik.ReadAsync(ct);
+            if (czytnik.GetInt32(0) == 0)
                 return $"brak roku obrotowego {rok}";
-            if (czytanie.GetInt32(1) == 0)
-                return nexo ? $"brak sprawozdania „{param["WersjaBilansu"]}”" : "rok nie ma ustawionego wariantu RZiS";
+            if (czytnik.GetInt32(1) == 0)
+                return bilans ? $"brak sprawozdania „{parametryFirmy["WersjaBilansu"]}”" : "rok nie ma ustawionego wariantu RZiS";
             return null;
         }
-        var wyniki = await RepozytoriumNexo.WybierzAsync(polaczenie,
-            Convert.ToString(param.GetValueOrDefault("Okres")) ?? "",
-            nexo ? Convert.ToString(param["WersjaBilansu"])! : null,
-            Convert.ToString(param.GetValueOrDefault("Sprawozdanie")), ct);
-        return wyniki.Powod;
+        var wybor = await RepozytoriumNexo.WybierzAsync(polaczenie,
+            Convert.ToString(parametryFirmy.GetValueOrDefault("Okres")) ?? "",
+            bilans ? Convert.ToString(parametryFirmy["WersjaBilansu"])! : null,
+            Convert.ToString(parametryFirmy.GetValueOrDefault("Sprawozdanie")), ct);
+        return wybor.Powod;
     }
 
     private static (DataTable, List<KolumnaWyniku>) NowaTabela(WynikRaportu wzor)

@@ -44,10 +44,9 @@ namespace RewizorSerwis.Raporty
             await using var polaczenie = await SqlSerwery.OtworzAsync(
                 sesja.Serwer, sesja.Podmiot.Baza, sesja.WeryfikujCertyfikat, ct).ConfigureAwait(false);
             // Transakcja jest zawsze wycofywana: cokolwiek raport by zmienił, nie zostaje zapisane.
-            var transakcja = await polaczenie.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct)
-                .ConfigureAwait(false);
             // Declared after the connection, the transaction is disposed before it.
-            await using var _ = transakcja;
+            await using var transakcja = await polaczenie.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct)
+                .ConfigureAwait(false);
 
             try
             {
@@ -134,9 +133,8 @@ namespace RewizorSerwis.Raporty
 
             await using var polaczenie = await SqlSerwery.OtworzAsync(
                 sesja.Serwer, sesja.Podmiot.Baza, sesja.WeryfikujCertyfikat, ct).ConfigureAwait(false);
-            var transakcja = await polaczenie.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct)
+            await using var transakcja = await polaczenie.BeginTransactionAsync(IsolationLevel.ReadCommitted, ct)
                 .ConfigureAwait(false);
-            await using var __ = transakcja;
             try
             {
                 await using var polecenie = polaczenie.CreateCommand();
@@ -158,10 +156,10 @@ namespace RewizorSerwis.Raporty
                     var wartoscPola = Convert.ToString(czytnik.GetValue(0)) ?? "";
                     // The label falls back to the value when there is no second column or it is
                     // null; a null value becomes an empty string.
-                    var etyketa = czytnik.FieldCount > 1 && !czytnik.IsDBNull(1)
+                    var etykieta = czytnik.FieldCount > 1 && !czytnik.IsDBNull(1)
                         ? Convert.ToString(czytnik.GetValue(1)) ?? wartoscPola
                         : wartoscPola;
-                    lista.Add(new PozycjaListy(wartoscPola, etyketa));
+                    lista.Add(new PozycjaListy(wartoscPola, etykieta));
                 }
                 return lista;
             }
@@ -181,7 +179,7 @@ namespace RewizorSerwis.Raporty
         private static (DataTable, List<KolumnaWyniku>) UtworzTabele(SqlDataReader czytnik, string klucz)
         {
             var tabela = new DataTable();
-            tabela.Columns.Add("__zaznaczony", typeof(bool));
+            tabela.Columns.Add(WynikRaportu.KolumnaZaznaczenia, typeof(bool));
             var kolumny = new List<KolumnaWyniku>();
             for (var i = 0; i < czytnik.FieldCount; i++)
             {
