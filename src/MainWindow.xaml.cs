@@ -375,9 +375,9 @@ public partial class MainWindow : Window
         }
 
         // Para DataOd/DataDo musi wyznaczać niepusty zakres.
-        foreach (var (od, dc) in new[] { ("DataOd", "DataDo") })
+        foreach (var (nazwaOd, nazwaDo) in new[] { ("DataOd", "DataDo") })
         {
-            if (slownik.TryGetValue(od, out var wOd) && slownik.TryGetValue(dc, out var wDo) &&
+            if (slownik.TryGetValue(nazwaOd, out var wOd) && slownik.TryGetValue(nazwaDo, out var wDo) &&
                 wOd is DateTime dOd && wDo is DateTime dDo && dOd > dDo)
             {
                 throw new FormatException("Data „od” jest późniejsza niż data „do”.");
@@ -611,7 +611,7 @@ public partial class MainWindow : Window
         szablon.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         // The indexer binding writes straight into the row on each click. This raises
         // ColumnChanged, so the counters update immediately.
-        szablon.SetBinding(ToggleButton.IsCheckedProperty, new Binding("[__zaznaczony]")
+        szablon.SetBinding(ToggleButton.IsCheckedProperty, new Binding("[" + WynikRaportu.KolumnaZaznaczenia + "]")
         {
             Mode = BindingMode.TwoWay,
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
@@ -622,7 +622,7 @@ public partial class MainWindow : Window
             Header = "✓",
             Width = 44,
             CanUserResize = false,
-            SortMemberPath = "__zaznaczony",
+            SortMemberPath = WynikRaportu.KolumnaZaznaczenia,
             CellTemplate = new DataTemplate { VisualTree = szablon }
         };
     }
@@ -643,8 +643,8 @@ public partial class MainWindow : Window
         {
             // The whole column is scanned: one value with a time of day switches the entire column
             // to the format with hours.
-            var ma_czas = tabela.Rows.Cast<DataRow>().Any(r => r[k.Nazwa] is DateTime d && d.TimeOfDay != TimeSpan.Zero);
-            wiazanie.StringFormat = ma_czas ? "dd.MM.yyyy HH:mm" : "dd.MM.yyyy";
+            var maCzas = tabela.Rows.Cast<DataRow>().Any(r => r[k.Nazwa] is DateTime d && d.TimeOfDay != TimeSpan.Zero);
+            wiazanie.StringFormat = maCzas ? "dd.MM.yyyy HH:mm" : "dd.MM.yyyy";
         }
         else if (k.Typ == typeof(decimal) || k.Typ == typeof(double) || k.Typ == typeof(float))
         {
@@ -661,7 +661,7 @@ public partial class MainWindow : Window
 
     private void Zaznaczenie_Zmiana(object sender, DataColumnChangeEventArgs e)
     {
-        if (e.Column?.ColumnName == "__zaznaczony")
+        if (e.Column?.ColumnName == WynikRaportu.KolumnaZaznaczenia)
         {
             OdswiezLiczniki();
         }
@@ -727,7 +727,7 @@ public partial class MainWindow : Window
         {
             // Filtr po bazie z Tag pozycji, nie po tekście z liczbą wierszy w Content.
             string? baza = (PodmiotFiltrCombo.SelectedItem as ComboBoxItem)?.Tag as string;
-            if (baza != null && _wynik.Tabela.Columns.Contains("p_baza"))
+            if (baza != null && _wynik.Tabela.Columns.Contains(WykonawcaBiura.KolumnaBazy))
             {
                 // This is an exact match on the base name taken from Tag. It is skipped when the
                 // result has no p_baza column.
@@ -806,7 +806,7 @@ public partial class MainWindow : Window
             {
                 // "Zaznacz widoczne" marks only filtered rows, while "Odznacz" clears every row,
                 // hidden ones included.
-                r["__zaznaczony"] = wartosc;
+                r[WynikRaportu.KolumnaZaznaczenia] = wartosc;
             }
         }
         finally
@@ -924,15 +924,15 @@ public partial class MainWindow : Window
         var nazwa = ZnajdzKolumne("Nazwa konta");
         var syntetyka = ZnajdzKolumne("Syntetyka");
         var status = wynik.Kolumny.FirstOrDefault(k => k.Naglowek == "Status")?.Nazwa;
-        var zBaza = wynik.Tabela.Columns.Contains("p_baza");
+        var zBaza = wynik.Tabela.Columns.Contains(WykonawcaBiura.KolumnaBazy);
 
         var zaznaczone = wynik.Tabela.Rows.Cast<DataRow>()
-            .Where(r => r.Field<bool>("__zaznaczony"))
-            .Select(r => (podmiot: zBaza ? Convert.ToString(r["p_baza"]) ?? "" : _sesja.Podmiot.Baza,
-                symbolKonta: Convert.ToString(r[konto]).Trim(),
-                poleArkusza: Convert.ToString(r[nazwa]) ?? "",
-                syntetyka: Convert.ToString(r[syntetyka]).Trim(),
-                statusIstniejacy: status != null ? Convert.ToString(r[status]) ?? "" : ""))
+            .Where(r => r.Field<bool>(WynikRaportu.KolumnaZaznaczenia))
+            .Select(r => (PodmiotBaza: zBaza ? Convert.ToString(r[WykonawcaBiura.KolumnaBazy]) ?? "" : _sesja.Podmiot.Baza,
+                Konto: Convert.ToString(r[konto]).Trim(),
+                Nazwa: Convert.ToString(r[nazwa]) ?? "",
+                Syntetyka: Convert.ToString(r[syntetyka]).Trim(),
+                Status: status != null ? Convert.ToString(r[status]) ?? "" : ""))
             .ToList();
 
         // Sprawozdanie każdej firmy z kolumny wyniku - z pierwszego zaznaczonego wiersza tej firmy.
@@ -940,8 +940,8 @@ public partial class MainWindow : Window
         // The map is null when the result has no "Sprawozdanie" column. Otherwise each firm takes
         // the value from its first marked row in table order, with keys compared ignoring case.
         var mapa = kolSprawozdanie == null ? null :
-            wynik.Tabela.Rows.Cast<DataRow>().Where(r => r.Field<bool>("__zaznaczony"))
-                  .GroupBy(r => zBaza ? Convert.ToString(r["p_baza"]) ?? "" : _sesja.Podmiot.Baza,
+            wynik.Tabela.Rows.Cast<DataRow>().Where(r => r.Field<bool>(WynikRaportu.KolumnaZaznaczenia))
+                  .GroupBy(r => zBaza ? Convert.ToString(r[WykonawcaBiura.KolumnaBazy]) ?? "" : _sesja.Podmiot.Baza,
                            StringComparer.OrdinalIgnoreCase)
                   .ToDictionary(g => g.Key,
                                 g => Convert.ToString(g.First()[kolSprawozdanie]) ?? "",
@@ -978,9 +978,8 @@ public partial class MainWindow : Window
             return null;
         }
 
-        return _praca.Biuro && WersjaBilansuRozszerzenia.PrzyFirmie(sesja.Program)
-            ? WersjaBilansuRozszerzenia.WartoscParametru(sesja.WersjaBilansu.GetValueOrDefault(),
-                sesja.Program)
+        return _praca.Biuro && sesja.Program.PrzyFirmie()
+            ? sesja.WersjaBilansu.GetValueOrDefault().WartoscParametru(sesja.Program)
             : Convert.ToString(w);
     }
 
@@ -1015,8 +1014,8 @@ public partial class MainWindow : Window
             {
                 // The firm of the current row takes precedence over the filter. With "Wszystkie
                 // podmioty" selected the Tag is null, so the user is asked to pick a firm.
-                var baza = wiersz != null && _wynik.Tabela.Columns.Contains("p_baza")
-                    ? Convert.ToString(wiersz["p_baza"])
+                var baza = wiersz != null && _wynik.Tabela.Columns.Contains(WykonawcaBiura.KolumnaBazy)
+                    ? Convert.ToString(wiersz[WykonawcaBiura.KolumnaBazy])
                     : (PodmiotFiltrCombo.SelectedItem as ComboBoxItem)?.Tag as string;
                 var wybrana = baza != null ? _praca.Sesja(baza) : null;
                 if (wybrana == null)

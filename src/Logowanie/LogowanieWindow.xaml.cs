@@ -92,7 +92,7 @@ public partial class LogowanieWindow : Window
             UstawTryb();
             // Server falls back from the saved one to the first local instance, then to
             // ".\INSERTGT".
-            SerwerCombo.Text = maZapamietane ? _zapamietane.Serwer : lokalne.FirstOrDefault() ?? @".\INSERTGT";
+            SerwerCombo.Text = maZapamietane ? _zapamietane.Serwer : lokalne.FirstOrDefault() ?? SqlSerwery.DomyslnaInstancja;
             AutentykacjaWindowsCheck.IsChecked = _zapamietane.AutentykacjaWindows;
             LoginSqlBox.Text = maZapamietane ? _zapamietane.Login : "sa";
             HasloSqlBox.Password = _zapamietane.HasloSql;

@@ -225,8 +225,8 @@ internal sealed class DymekOkno : Window
         if (szer <= 0 || wys <= 0) return;
 
         // Obszar roboczy monitora okna-właściciela; bez właściciela - obszar roboczy monitora głównego.
-        var bio = Owner is { } wlasc ? RewizorSerwis.Uslugi.Okna.ObszarMonitora(wlasc) : null;
-        var biuro = bio ?? System.Windows.SystemParameters.WorkArea;
+        var obszarWlasciciela = Owner is { } wlasc ? RewizorSerwis.Uslugi.Okna.ObszarMonitora(wlasc) : null;
+        var obszarRoboczy = obszarWlasciciela ?? System.Windows.SystemParameters.WorkArea;
 
         Point poz;
         // naSrodku only applies when there is a target. Without one, the bubble is centered on the
@@ -240,19 +240,19 @@ internal sealed class DymekOkno : Window
         {
             // 14 equals the outer Margin of the panel border, so the visible panel, not its
             // transparent shadow margin, lines up with the target's top or left edge.
-            var gora = Math.Min(Math.Max(c.Top - 14, biuro.Top), biuro.Bottom - wys);
-            var lewo = Math.Min(Math.Max(c.Left - 14, biuro.Left), biuro.Right - szer);
+            var gora = Math.Min(Math.Max(c.Top - 14, obszarRoboczy.Top), obszarRoboczy.Bottom - wys);
+            var lewo = Math.Min(Math.Max(c.Left - 14, obszarRoboczy.Left), obszarRoboczy.Right - szer);
 
             // Preference order is right, left, below, above. The first side where the whole bubble
             // fits wins.
-            if (c.Right + Odstep + szer <= biuro.Right) poz = new Point(c.Right + Odstep, gora);            // z prawej
-            else if (c.Left - Odstep - szer >= biuro.Left) poz = new Point(c.Left - Odstep - szer, gora);   // z lewej
-            else if (c.Bottom + Odstep + wys <= biuro.Bottom) poz = new Point(lewo, c.Bottom + Odstep);     // poniżej
-            else if (c.Top - Odstep - wys >= biuro.Top) poz = new Point(lewo, c.Top - Odstep - wys);        // powyżej
+            if (c.Right + Odstep + szer <= obszarRoboczy.Right) poz = new Point(c.Right + Odstep, gora);            // z prawej
+            else if (c.Left - Odstep - szer >= obszarRoboczy.Left) poz = new Point(c.Left - Odstep - szer, gora);   // z lewej
+            else if (c.Bottom + Odstep + wys <= obszarRoboczy.Bottom) poz = new Point(lewo, c.Bottom + Odstep);     // poniżej
+            else if (c.Top - Odstep - wys >= obszarRoboczy.Top) poz = new Point(lewo, c.Top - Odstep - wys);        // powyżej
             else  // nie ma miejsca obok: w samym rogu celu
                 poz = new Point(
-                    Math.Min(c.Right, biuro.Right) - szer - 10,
-                    Math.Min(c.Bottom, biuro.Bottom) - wys - 10);
+                    Math.Min(c.Right, obszarRoboczy.Right) - szer - 10,
+                    Math.Min(c.Bottom, obszarRoboczy.Bottom) - wys - 10);
         }
         else
         {
@@ -261,18 +261,18 @@ internal sealed class DymekOkno : Window
             if (Owner is { WindowState: not System.Windows.WindowState.Minimized } wl)
             {
                 // A maximized owner fills the work area, so it is centered on that.
-                var obszar = wl.WindowState == System.Windows.WindowState.Maximized ? biuro
+                var obszar = wl.WindowState == System.Windows.WindowState.Maximized ? obszarRoboczy
                            : new Rect(wl.Left, wl.Top, wl.ActualWidth, wl.ActualHeight);
                 poz = new Point(obszar.Left + (obszar.Width - szer) / 2, obszar.Top + (obszar.Height - wys) / 2);
             }
-            else poz = new Point(biuro.Left + (biuro.Width - szer) / 2, biuro.Top + (biuro.Height - wys) / 2);
+            else poz = new Point(obszarRoboczy.Left + (obszarRoboczy.Width - szer) / 2, obszarRoboczy.Top + (obszarRoboczy.Height - wys) / 2);
         }
 
         // nie wychodzimy poza obszar roboczy monitora
-        poz.X = Math.Max(biuro.Left, Math.Min(poz.X, biuro.Right - szer));
+        poz.X = Math.Max(obszarRoboczy.Left, Math.Min(poz.X, obszarRoboczy.Right - szer));
         // Max is applied after Min, so a bubble larger than the work area is pinned to its
         // top-left.
-        poz.Y = Math.Max(biuro.Top, Math.Min(poz.Y, biuro.Bottom - wys));
+        poz.Y = Math.Max(obszarRoboczy.Top, Math.Min(poz.Y, obszarRoboczy.Bottom - wys));
 
         // Moves only when the shift exceeds half a pixel, so repeated calls with the same target
         // don't reassign the position.

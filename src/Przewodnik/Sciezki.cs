@@ -73,7 +73,7 @@ public static class Sciezki
     /// value reads as not ticked.
     /// </summary>
     private static bool ZaznaczonyWRaporcie(string konto)
-        => WierszRaportu(konto) is { } r && r["__zaznaczony"] is bool z && z;
+        => WierszRaportu(konto) is { } r && r[WynikRaportu.KolumnaZaznaczenia] is bool z && z;
 
     /// <summary>Czy okno główne pokazuje gotowy raport bilansu (nie pusty i nie surowe parametry).</summary>
     private static bool RaportBilansuPokazany
@@ -310,7 +310,7 @@ public static class Sciezki
                     ? Glowne?.WynikGrid.ItemContainerGenerator.ContainerFromItem(w) as FrameworkElement
                     : null,
                 Gotowe = () => ZaznaczonyWRaporcie(KontoPrzyklad),
-                Wykonaj = () => { if (WierszRaportu(KontoPrzyklad) is { } w) { w["__zaznaczony"] = true; } },
+                Wykonaj = () => { if (WierszRaportu(KontoPrzyklad) is { } w) { w[WynikRaportu.KolumnaZaznaczenia] = true; } },
                 Polecenie = "zaznacz kratkę na początku wiersza 010-05.",
                 Tresc = "Konto 010-05 „Inne środki trwałe” ma status „niepodłączone” - jego saldo nie " +
                         "trafia do bilansu. Zaznaczone konta przechodzą do kroku 2. Można zaznaczyć " +

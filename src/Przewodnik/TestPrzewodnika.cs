@@ -7,6 +7,7 @@ using System.Windows.Media.Imaging;
 using RewizorSerwis.Demo;
 using RewizorSerwis.Logowanie;
 using RewizorSerwis.Raporty;
+using RewizorSerwis.Umiejscowienie;
 using RewizorSerwis.Uslugi;
 
 namespace RewizorSerwis.Przewodnik;
@@ -150,7 +151,7 @@ public static class TestPrzewodnika
         // Krok 1 przewodnika (demo): jeden podgląd za trzy firmy, podsumowanie
         // biura, zaznaczenie 010-05 tam, gdzie niepodłączone — prawdziwe okno główne.
         var wszystkie = m.WynikGrid.Items.OfType<DataRowView>().ToList();
-        var firmy = wszystkie.Select(r => Convert.ToString(r["p_baza"])).Distinct().ToList();
+        var firmy = wszystkie.Select(r => Convert.ToString(r[WykonawcaBiura.KolumnaBazy])).Distinct().ToList();
         raport.AppendLine($"{(firmy.Count == 3 ? "OK  " : "BŁĄD")} raport z trzech firm: {string.Join(", ", firmy)} ({wszystkie.Count} wierszy)");
         if (firmy.Count != 3) bledy++;
         raport.AppendLine($"{(m.StatusText.Text.Contains("policzonych 3") ? "OK  " : "BŁĄD")} podsumowanie biura: {m.StatusText.Text}");
@@ -159,30 +160,30 @@ public static class TestPrzewodnika
         // A row matches when any column equals "010-05". The demo data is expected to leave it
         // unassigned in two companies.
         var niepodlaczone = wszystkie.Where(r => r.Row.ItemArray.Contains("010-05")).ToList();
-        foreach (var r in niepodlaczone) r["__zaznaczony"] = true;
+        foreach (var r in niepodlaczone) r[WynikRaportu.KolumnaZaznaczenia] = true;
         raport.AppendLine($"{(niepodlaczone.Count == 2 ? "OK  " : "BŁĄD")} 010-05 niepodłączone w {niepodlaczone.Count} firmach");
         if (niepodlaczone.Count != 2) bledy++;
         await Task.Delay(300);
         Elementy.Kliknij(m.DalejButton);
 
-        RewizorSerwis.Umiejscowienie.UmiejscowienieWidok k2 = m.ZakladkaOperacje;
+        UmiejscowienieWidok k2 = m.ZakladkaOperacje;
         await CzekajAsync<object>(() => k2.KontaGrid.Items.Count > 0 ? true : null, 10);
         await Task.Delay(800);
         raport.AppendLine($"{(k2.GrupaPanel.IsVisible && k2.GrupaCombo.Items.Count == 2 ? "OK  " : "BŁĄD")} krok 2: sprawozdań do wyboru {k2.GrupaCombo.Items.Count}");
         if (!(k2.GrupaPanel.IsVisible && k2.GrupaCombo.Items.Count == 2)) bledy++;
         Zrzut(Path.Combine(katalog, "2-krok2.png"));
         // Dla każdego sprawozdania: zaznaczenie wszystkich kont i przypisanie pola funkcją SaldoWn.
-        string[] sprawozdania = new[] { "inne środki trwałe", "Rzeczowe aktywa trwałe" };
+        string[] pozycje = new[] { "inne środki trwałe", "Rzeczowe aktywa trwałe" };
         // The labels are tried in order for every report, and the first definable field found is
         // used. They are not indexed by `nr`.
         for (int nr = 0; nr < k2.GrupaCombo.Items.Count; nr++)
         {
             k2.GrupaCombo.SelectedIndex = nr;
             await Task.Delay(500);
-            foreach (RewizorSerwis.Umiejscowienie.KontoDoNadania konto in k2.KontaGrid.Items.OfType<RewizorSerwis.Umiejscowienie.KontoDoNadania>())
+            foreach (KontoDoNadania konto in k2.KontaGrid.Items.OfType<KontoDoNadania>())
                 konto.Zaznaczone = true;
-            TreeViewItem? cel = sprawozdania.Select(e => Elementy.Potomek<TreeViewItem>(k2.PolaDrzewo,
-                    t => t.DataContext is RewizorSerwis.Umiejscowienie.PoleSprawozdania p && p.Etykieta == e && p.Definiowalne))
+            TreeViewItem? cel = pozycje.Select(e => Elementy.Potomek<TreeViewItem>(k2.PolaDrzewo,
+                    t => t.DataContext is PoleSprawozdania p && p.Etykieta == e && p.Definiowalne))
                 .FirstOrDefault(t => t != null);
             if (cel != null) cel.IsSelected = true;
             k2.FunkcjaCombo.SelectedValue = "SaldoWn";
@@ -190,9 +191,9 @@ public static class TestPrzewodnika
             Elementy.Kliknij(k2.PrzypiszButton);
             await Task.Delay(300);
             // A report passes only if a field was found and every listed account is ready.
-            bool gotowe = cel != null && k2.KontaGrid.Items.OfType<RewizorSerwis.Umiejscowienie.KontoDoNadania>()
+            bool gotowe = cel != null && k2.KontaGrid.Items.OfType<KontoDoNadania>()
                 .All(k => k.Gotowe);
-            raport.AppendLine($"{(gotowe ? "OK  " : "BŁĄD")} sprawozdanie „{((k2.GrupaCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag)}”: przypisano");
+            raport.AppendLine($"{(gotowe ? "OK  " : "BŁĄD")} sprawozdanie „{((k2.GrupaCombo.SelectedItem as ComboBoxItem)?.Tag)}”: przypisano");
             if (!gotowe) bledy++;
         }
         int przed = DaneDemo.LiczbaOperacji;
@@ -200,7 +201,7 @@ public static class TestPrzewodnika
         // direct call would not return until that window closed, and the test could not fill it
         // in.
         k2.Dispatcher.BeginInvoke(new Action(() => Elementy.Kliknij(k2.ZapiszButton)));
-        RewizorSerwis.Umiejscowienie.PotwierdzenieOkno? okno = await CzekajAsync(Elementy.Okno<RewizorSerwis.Umiejscowienie.PotwierdzenieOkno>, 5);
+        PotwierdzenieOkno? okno = await CzekajAsync(Elementy.Okno<PotwierdzenieOkno>, 5);
         raport.AppendLine($"{(okno != null ? "OK  " : "BŁĄD")} okno potwierdzenia");
         if (okno == null) bledy++;
         if (okno != null)
@@ -209,18 +210,18 @@ public static class TestPrzewodnika
             Zrzut(Path.Combine(katalog, "3-potwierdzenie.png"));
             // The confirmation window is assumed to contain a TextBox and a default button.
             // Otherwise this throws.
-            TextBox potw = Elementy.Potomek<TextBox>(okno)!;
-            potw.Text = "POTWIERDZAM"; // biuro: „POTWIERDZAM” nie wystarcza
-            var doZatw = Elementy.Potomek<System.Windows.Controls.Button>(okno, b => b.IsDefault)!;
-            bool biuroOk = !doZatw.IsEnabled;
+            TextBox potwierdzenie = Elementy.Potomek<TextBox>(okno)!;
+            potwierdzenie.Text = PotwierdzenieOkno.Slowo; // biuro: „POTWIERDZAM” nie wystarcza
+            var zatwierdz = Elementy.Potomek<Button>(okno, b => b.IsDefault)!;
+            bool biuroOk = !zatwierdz.IsEnabled;
             raport.AppendLine($"{(biuroOk ? "OK  " : "BŁĄD")} biuro: słowo POTWIERDZAM nie wystarcza (potwierdza się liczbą firm)");
             if (!biuroOk) bledy++;
             // "2" is the number of companies being saved, the two where 010-05 was selected.
-            potw.Text = "2";
-            biuroOk = doZatw.IsEnabled;
+            potwierdzenie.Text = "2";
+            biuroOk = zatwierdz.IsEnabled;
             raport.AppendLine($"{(biuroOk ? "OK  " : "BŁĄD")} biuro: liczba firm odblokowuje zapis");
             if (!biuroOk) bledy++;
-            Elementy.Kliknij(doZatw);
+            Elementy.Kliknij(zatwierdz);
         }
         // The wait ends at two or more new operations. Any other count, including more than two,
         // fails below.

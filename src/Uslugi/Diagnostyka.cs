@@ -29,9 +29,9 @@ public static class Diagnostyka
         var certyfikat = argumenty.Any(a => a.Equals("certyfikat", StringComparison.OrdinalIgnoreCase));
 
         // An empty or missing login selects Windows authentication.
-        var dane = new DaneSerwera(string.IsNullOrWhiteSpace(serwer) ? @".\INSERTGT" : serwer,
+        var dane = new DaneSerwera(string.IsNullOrWhiteSpace(serwer) ? SqlSerwery.DomyslnaInstancja : serwer,
             string.IsNullOrWhiteSpace(login), login ?? "", haslo ?? "");
-        var raport = new System.Text.StringBuilder()
+        var raport = new StringBuilder()
             .AppendLine($"Rewizor Serwis - diagnostyka {DateTime.Now:yyyy-MM-dd HH:mm:ss}")
             .AppendLine($"Serwer: {dane.Opis}, sprawdzanie certyfikatu: {(certyfikat ? "tak" : "nie")}")
             .AppendLine();
@@ -152,7 +152,7 @@ public static class Diagnostyka
         }
     }
 
-    private static string Zapisz(System.Text.StringBuilder raport)
+    private static string Zapisz(StringBuilder raport)
     {
         // Each run overwrites the previous diagnostyka.txt.
         Directory.CreateDirectory(Log.Katalog);

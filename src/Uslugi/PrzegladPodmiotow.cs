@@ -318,7 +318,7 @@ public static class PrzegladPodmiotow
         null => "brak okresów obrachunkowych",
         1 => "ewidencja przychodów",
         2 => "KPiR",
-        4 => "księgi rachunkowe",
+        FormaKsiegowosciKR => "księgi rachunkowe",
         8 => "ZPiK",
         128 => "tylko VAT",
         _ => "forma " + forma,
