@@ -48,18 +48,18 @@ public static class TestBiura
             {
                 await TestNexoAsync(dane, bazy, parametry.GetValueOrDefault("okres") ?? "Rok 2025", raport, Wynik);
             }
-            catch (Exception cel)
+            catch (Exception ex)
             {
-                Wynik(false, "WYJĄTEK: " + cel);
+                Wynik(false, "WYJĄTEK: " + ex);
             }
             return await ZapiszAsync(raport, ok, zle);
         }
 
         // The signature fits the indexed Select overload. The second database (index 1) gets
-        // WersjaBilansu 1 and every other one gets 0.
+        // WersjaBilansu.Mikro and every other one WersjaBilansu.Standardowy.
         Sesja Sesja(string b, int i) => new(ProgramInsert.RewizorGT, dane, new InformacjaSerwera("", "", ""),
             new Podmiot { Baza = b, Nazwa = $"Firma {b}", Program = ProgramInsert.RewizorGT, Zgodny = true },
-            new Operator("0", "TEST", "Test automatyczny")) { WersjaBilansu = (WersjaBilansu)(i == 1 ? 1 : 0) };
+            new Operator("0", "TEST", "Test automatyczny")) { WersjaBilansu = i == 1 ? WersjaBilansu.Mikro : WersjaBilansu.Standardowy };
         var sesje = bazy.Select(Sesja).ToList();
         var praca = new Praca(sesje, true);
 
@@ -67,7 +67,7 @@ public static class TestBiura
         // First throws if no definition name matches. This runs before the try, so the exception
         // reaches the caller and no log is written.
         var bilans = definicje.First(r => r.Nazwa.Contains("bilansu"));
-        var rzs = definicje.First(r => r.Nazwa.Contains("zysków"));
+        var rzis = definicje.First(r => r.Nazwa.Contains("zysków"));
 
         try
         {
@@ -89,15 +89,15 @@ public static class TestBiura
             Wynik(zBaz == pods.Count(x => x.Wierszy > 0), $"wiersze z {zBaz} baz");
 
             // 2. Raport RZiS w trybie biura
-            var (rz, praz) = await WykonawcaBiura.WykonajAsync(rzs, praca, new Dictionary<string, object?> { ["RokObrotowy"] = rok }, null, CancellationToken.None);
-            Wynik(praz.All(x => x.Pominiety == null), $"raport RZiS: {rz.Tabela.Rows.Count} wierszy z {praz.Count} firm");
+            var (wynikRzis, podsumowanieRzis) = await WykonawcaBiura.WykonajAsync(rzis, praca, new Dictionary<string, object?> { ["RokObrotowy"] = rok }, null, CancellationToken.None);
+            Wynik(podsumowanieRzis.All(x => x.Pominiety == null), $"raport RZiS: {wynikRzis.Tabela.Rows.Count} wierszy z {podsumowanieRzis.Count} firm");
 
             // 3. Rok z poza zakresu firm pomija, nie przerywa
-            var (_, thin) = await WykonawcaBiura.WykonajAsync(bilans, praca,
+            var (_, pozaZakresem) = await WykonawcaBiura.WykonajAsync(bilans, praca,
                 new Dictionary<string, object?> { ["RokObrotowy"] = "2099", ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
-            // All is true on an empty list, but thin[0] then throws, and the catch below records
+            // All is true on an empty list, but pozaZakresem[0] then throws, and the catch below records
             // that as a failure.
-            Wynik(thin.All(x => x.Pominiety?.Contains("brak roku") == true), "rok 2099: firmy pominięte z powodem (" + thin[0].Pominiety + ")");
+            Wynik(pozaZakresem.All(x => x.Pominiety?.Contains("brak roku") == true), "rok 2099: firmy pominięte z powodem (" + pozaZakresem[0].Pominiety + ")");
 
             // 4. Eksport biurowy: jeden arkusz oraz arkusz na firmę
             raport.AppendLine("\n== 2. Eksport XLSX");
@@ -161,7 +161,7 @@ public static class TestBiura
             Wynik(podp is not null, "podpowiedź w firmie 1: " + podp?.Pole.Sciezka + " / " + podp?.Funkcja);
             if (podp is not null)
             {
-                var operacje = new List<(FirmaUmiejscowienia F, OperacjaUmiejscowienia Opp)>();
+                var operacje = new List<(FirmaUmiejscowienia F, OperacjaUmiejscowienia Operacja)>();
                 // The undo runs in finally, so an exception after the first write leaves no 248
                 // definition behind.
                 try
@@ -177,25 +177,25 @@ public static class TestBiura
                             [new NowaDefinicja("248", pole.Id, podp.Funkcja, podp.Korygujaco)]);
                         // The operation is built right after the write, so the undo below can
                         // reverse exactly the Ids that were added.
-                        var opp = DziennikOperacji.Nowa(f.Sesja, f.Kontekst, RodzajOperacji.Dodanie,
+                        var operacja = DziennikOperacji.Nowa(f.Sesja, f.Kontekst, RodzajOperacji.Dodanie,
                             wynikZapisu.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, pole.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
                         // Only firms that were actually written to are listed here, and only those are
                         // undone, even when journaling fails.
-                        operacje.Add((f, opp));
-                        DziennikOperacji.Dopisz(f.Sesja, opp);
+                        operacje.Add((f, operacja));
+                        DziennikOperacji.Dopisz(f.Sesja, operacja);
                         Wynik(wynikZapisu.Dodane.Count == 1, f.Sesja.Podmiot.Baza + ": dodano Id " + string.Join(", ", wynikZapisu.Dodane.Select(x => x.Id)));
                     }
 
                     // raport po zmianie: obie firmy, wpis na właściwej pozycji
-                    var (_, posplowPo) = await WykonawcaBiura.WykonajAsync(bilans, praca,
+                    var (_, podsumowaniePo) = await WykonawcaBiura.WykonajAsync(bilans, praca,
                         new Dictionary<string, object?> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, null, CancellationToken.None);
-                    raport.AppendLine("     po zapisie: " + string.Join(", ", posplowPo.Select(x => $"{x.Nazwa} {x.Wierszy}")));
+                    raport.AppendLine("     po zapisie: " + string.Join(", ", podsumowaniePo.Select(x => $"{x.Nazwa} {x.Wierszy}")));
                 }
                 finally
                 {
-                    foreach (var (f, opp) in operacje)
+                    foreach (var (f, operacja) in operacje)
                     {
-                        await DziennikOperacji.CofnijAsync(f.Sesja, opp);
+                        await DziennikOperacji.CofnijAsync(f.Sesja, operacja);
                         // "TEST" is the operator code given to the sessions above. This clears the
                         // test's journal entries after the undo.
                         DziennikOperacji.UsunOperacjeOperatora(f.Sesja, "TEST");
@@ -206,11 +206,11 @@ public static class TestBiura
                 }
             }
         }
-        catch (Exception cel)
+        catch (Exception ex)
         {
             // The whole exception text goes into the log, so the run still reaches ZapiszAsync and
             // counts as failed.
-            Wynik(false, "WYJĄTEK: " + cel);
+            Wynik(false, "WYJĄTEK: " + ex);
         }
 
         return await ZapiszAsync(raport, ok, zle);
@@ -222,13 +222,13 @@ public static class TestBiura
         // Same session setup as the Rewizor GT path, but for nexo.
         Sesja Sesja(string b, int i) => new(ProgramInsert.RewizorNexo, dane, new InformacjaSerwera("", "", ""),
             new Podmiot { Baza = b, Nazwa = $"Firma {b}", Program = ProgramInsert.RewizorNexo, Zgodny = true },
-            new Operator("0", "TEST", "Test automatyczny")) { WersjaBilansu = (WersjaBilansu)(i == 1 ? 1 : 0) };
+            new Operator("0", "TEST", "Test automatyczny")) { WersjaBilansu = i == 1 ? WersjaBilansu.Mikro : WersjaBilansu.Standardowy };
         var sesje = bazy.Select(Sesja).ToList();
         var praca = new Praca(sesje, true);
 
         var definicje = KatalogRaportow.DlaProgramu(ProgramInsert.RewizorNexo);
         var bilans = definicje.First(r => r.Nazwa.Contains("bilansu"));
-        var rzs = definicje.First(r => r.Nazwa.Contains("zysków"));
+        var rzis = definicje.First(r => r.Nazwa.Contains("zysków"));
         raport.AppendLine("== nexo: raporty w trybie biura");
 
         var (wynik, pods) = await WykonawcaBiura.WykonajAsync(bilans, praca,
@@ -249,19 +249,19 @@ public static class TestBiura
             Wynik(druk.All(n => n == oczekiwane), $"{s.Podmiot.Baza}: bilans z parametrów okresu „{oczekiwane}” (w raporcie: {string.Join(" | ", druk)})");
         }
 
-        var (rz, praz) = await WykonawcaBiura.WykonajAsync(rzs, praca,
+        var (wynikRzis, podsumowanieRzis) = await WykonawcaBiura.WykonajAsync(rzis, praca,
             new Dictionary<string, object?> { ["Okres"] = okres }, null, CancellationToken.None);
-        var kolKonto = rz.Kolumny.First(k => k.Naglowek == "Konto").Nazwa;
-        var kolSpr2 = rz.Kolumny.First(k => k.Naglowek == "Sprawozdanie").Nazwa;
-        var porownawczy = rz.Tabela.Rows.Cast<System.Data.DataRow>().Where(r => ((string)r[kolSpr2]).Contains("porównawczy")).ToList();
-        Wynik(praz.All(x => x.Pominiety == null) && rz.Tabela.Rows.Count > 0, $"RZiS: {rz.Tabela.Rows.Count} wierszy z {praz.Count} firm");
+        var kolKonto = wynikRzis.Kolumny.First(k => k.Naglowek == "Konto").Nazwa;
+        var kolSpr2 = wynikRzis.Kolumny.First(k => k.Naglowek == "Sprawozdanie").Nazwa;
+        var porownawczy = wynikRzis.Tabela.Rows.Cast<System.Data.DataRow>().Where(r => ((string)r[kolSpr2]).Contains("porównawczy")).ToList();
+        Wynik(podsumowanieRzis.All(x => x.Pominiety == null) && wynikRzis.Tabela.Rows.Count > 0, $"RZiS: {wynikRzis.Tabela.Rows.Count} wierszy z {podsumowanieRzis.Count} firm");
         // StartsWith('5') uses the char overload. With no rows from the comparative variant, All
         // returns true and this check passes.
         Wynik(porownawczy.All(r => !((string)r[kolKonto]).StartsWith("490") && !((string)r[kolKonto]).StartsWith('5')), $"RZiS porównawczy bez 490 i zespołu 5 ({porownawczy.Count} wierszy porównawczego)");
 
-        var (_, thin) = await WykonawcaBiura.WykonajAsync(bilans, praca,
+        var (_, pozaZakresem) = await WykonawcaBiura.WykonajAsync(bilans, praca,
             new Dictionary<string, object?> { ["Okres"] = "Rok 2099", ["WersjaBilansu"] = "100" }, null, CancellationToken.None);
-        Wynik(thin.All(x => x.Pominiety?.Contains("brak okresu") == true), "okres 2099: firmy pominięte (" + thin[0].Pominiety + ")");
+        Wynik(pozaZakresem.All(x => x.Pominiety?.Contains("brak okresu") == true), "okres 2099: firmy pominięte (" + pozaZakresem[0].Pominiety + ")");
 
         var plik = Path.Combine(Path.GetTempPath(), "rs-test-biuro-nexo.xlsx");
         EksportXlsx.ZapiszBiuro(wynik, wynik.Tabela.DefaultView, plik, "test nexo", true, pods);

@@ -34,7 +34,7 @@ public static class TestNexo
             new Podmiot { Baza = baza, Program = ProgramInsert.RewizorNexo, Zgodny = true },
             new Operator(opcje.GetValueOrDefault("operatorid") ?? "0", "TEST", "Test automatyczny"), false);
 
-        async Task<Dictionary<string, string>> WykonajBilansAsync(DefinicjaRaportu def, bool bilans)
+        async Task<Dictionary<string, string>> WykonajRaportAsync(DefinicjaRaportu def, bool bilans)
         {
             var p = new Dictionary<string, object> { ["Okres"] = okres };
             // WersjaBilansu is sent only for the balance sheet and matches the "100" version
@@ -43,9 +43,9 @@ public static class TestNexo
             var wynik = await WykonawcaRaportu.WykonajAsync(def, sesja, p, CancellationToken.None);
             // Columns are found by their header text, and First throws if "Konto" or "Status" is
             // missing.
-            string kk = wynik.Kolumny.First(k => k.Naglowek == "Konto").Nazwa, ks = wynik.Kolumny.First(k => k.Naglowek == "Status").Nazwa;
+            string kolKonto = wynik.Kolumny.First(k => k.Naglowek == "Konto").Nazwa, kolStatus = wynik.Kolumny.First(k => k.Naglowek == "Status").Nazwa;
             // One entry per account. A repeated account makes ToDictionary throw.
-            return wynik.Tabela.Rows.Cast<System.Data.DataRow>().ToDictionary(r => (string)r[kk], r => (string)r[ks]);
+            return wynik.Tabela.Rows.Cast<System.Data.DataRow>().ToDictionary(r => (string)r[kolKonto], r => (string)r[kolStatus]);
         }
 
         var katalog = KatalogRaportow.DlaProgramu(ProgramInsert.RewizorNexo);
@@ -88,7 +88,7 @@ public static class TestNexo
                 Wynik(podpiete.Count > 0 && podpiete.All(d => !d.Funkcja.StartsWith("Inna")), $"podłączenia: {podpiete.Count}, funkcje: {string.Join(", ", podpiete.GroupBy(d => d.Funkcja).Select(g => $"{g.Key} {g.Count()}"))}");
 
                 raport.AppendLine("\n== 2. Bilans: dodaj → duplikat → cofnij");
-                var raportPrzed = await WykonajBilansAsync(bilans, true);
+                var raportPrzed = await WykonajRaportAsync(bilans, true);
                 // The test needs at least one unlinked account in the balance report, and the lock
                 // step needs a second one.
                 string konto = raportPrzed.First(x => x.Value == "niepodłączone").Key;
@@ -104,13 +104,13 @@ public static class TestNexo
                 // write and before any check, so the catch block can still undo it if a later step
                 // throws.
                 var o1 = DziennikOperacji.Nowa(sesja, k, RodzajOperacji.Dodanie,
-                    wynik.Dodane.Select(x => new WierszDziennika(x.Item1, x.Item2.Konto, x.Item2.IdPola, pole.Sciezka, x.Item2.Funkcja, x.Item2.Korygujaco)));
+                    wynik.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, pole.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
                 DziennikOperacji.Dopisz(sesja, o1);
                 zapisaneOperacje.Add(o1);
-                Wynik(wynik.Dodane.Count == 1, $"dodano składnik Id {string.Join(", ", wynik.Dodane.Select(x => x.Item1))}");
+                Wynik(wynik.Dodane.Count == 1, $"dodano składnik Id {string.Join(", ", wynik.Dodane.Select(x => x.Id))}");
                 var podlaczone = await RepozytoriumSprawozdania.DefinicjeAsync(sesja, k, konto);
                 Wynik(podlaczone.Count == 1 && podlaczone[0].Funkcja == "SaldoWn" && !podlaczone[0].Korygujaco && podlaczone[0].IdPola == pole.Id, "odczyt: Saldo Wn, nie korygująco, właściwa pozycja");
-                var raportPo = await WykonajBilansAsync(bilans, true);
+                var raportPo = await WykonajRaportAsync(bilans, true);
                 Wynik(!raportPo.ContainsKey(konto), $"raport nie pokazuje już {konto}");
 
                 // nagłówek sprawozdania oznaczony jako zmieniony
@@ -209,19 +209,18 @@ VALUES (N'InsERT.Moria.SprawozdaniaFinansowe.Nowe.SprawozdanieFinansoweBO ' + CA
                 raport.AppendLine("     drzewo RZiS: " + string.Join(" | ", polaR.Values.Take(7).Select(x => x.EtykietaPelna.Length > 45 ? x.EtykietaPelna[..45] : x.EtykietaPelna)));
                 var pierwszaPozycja = drzewoR.First().Podrzedne.First(x => x.Numer.Length > 0);
                 Wynik(pierwszaPozycja.Numer == "I.", $"numeracja RZiS: pozycja nienumerowana nie zajmuje numeru - pierwsza numerowana to „{pierwszaPozycja.EtykietaPelna}”");
-                var raportR0 = await WykonajBilansAsync(rzis, false);
+                var raportR0 = await WykonajRaportAsync(rzis, false);
                 // An account starting with '4' is preferred. Otherwise any unlinked account is
                 // used, and First throws if there is none.
-                var kontaR = raportR0.Where(x => x.Value == "niepodłączone").Select(x => x.Key).FirstOrDefault(x => x.StartsWith('4')) ?? raportR0.First(x => x.Value == "niepodłączone").Key;
-                string kontoR = kontaR;
+                string kontoR = raportR0.Where(x => x.Value == "niepodłączone").Select(x => x.Key).FirstOrDefault(x => x.StartsWith('4')) ?? raportR0.First(x => x.Value == "niepodłączone").Key;
                 var poleR = Podpowiedzi.Dla(kontoR, kontoR, podpieteR, polaR)?.Pole ?? polaR.Values.First(x => x.Definiowalne && x.Podrzedne.Count == 0);
                 var wynikR = await ZapisUmiejscowienia.DodajAsync(sesja, kr, [new NowaDefinicja(kontoR, poleR.Id, "SaldoWnBKZWF", false)]);
                 var oR = DziennikOperacji.Nowa(sesja, kr, RodzajOperacji.Dodanie,
-                    wynikR.Dodane.Select(x => new WierszDziennika(x.Item1, x.Item2.Konto, x.Item2.IdPola, poleR.Sciezka, x.Item2.Funkcja, x.Item2.Korygujaco)));
+                    wynikR.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, poleR.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
                 DziennikOperacji.Dopisz(sesja, oR);
                 zapisaneOperacje.Add(oR);
-                Wynik(wynikR.Dodane.Count == 1, $"{kr.NazwaSprawozdania}: {kontoR} → {poleR.EtykietaPelna}, Id {string.Join(", ", wynikR.Dodane.Select(x => x.Item1))}");
-                var raportRpo = await WykonajBilansAsync(rzis, false);
+                Wynik(wynikR.Dodane.Count == 1, $"{kr.NazwaSprawozdania}: {kontoR} → {poleR.EtykietaPelna}, Id {string.Join(", ", wynikR.Dodane.Select(x => x.Id))}");
+                var raportRpo = await WykonajRaportAsync(rzis, false);
                 Wynik(!raportRpo.ContainsKey(kontoR), $"raport RZiS nie pokazuje już {kontoR}");
                 var odczyt = (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kr, kontoR)).Single();
                 Wynik(odczyt.Funkcja == "SaldoWnBKZWF", $"odczyt: {Funkcje.Nazwa(odczyt.Funkcja)}");
@@ -229,7 +228,7 @@ VALUES (N'InsERT.Moria.SprawozdaniaFinansowe.Nowe.SprawozdanieFinansoweBO ' + CA
                 string konto3 = raportR0.Where(x => x.Value == "niepodłączone" && x.Key != kontoR).Select(x => x.Key).First();
                 var wynikR2 = await ZapisUmiejscowienia.DodajAsync(sesja, kr, [new NowaDefinicja(konto3, poleR.Id, "SaldoWn", false)]);
                 var o2 = DziennikOperacji.Nowa(sesja, kr, RodzajOperacji.Dodanie,
-                    wynikR2.Dodane.Select(x => new WierszDziennika(x.Item1, x.Item2.Konto, x.Item2.IdPola, poleR.Sciezka, x.Item2.Funkcja, x.Item2.Korygujaco)));
+                    wynikR2.Dodane.Select(x => new WierszDziennika(x.Id, x.Definicja.Konto, x.Definicja.IdPola, poleR.Sciezka, x.Definicja.Funkcja, x.Definicja.Korygujaco)));
                 DziennikOperacji.Dopisz(sesja, o2);
                 zapisaneOperacje.Add(o2);
                 Wynik(wynikR2.Dodane.Count == 1, $"Saldo Wn w RZiS przyjęte: {konto3}");
@@ -252,8 +251,8 @@ VALUES (N'InsERT.Moria.SprawozdaniaFinansowe.Nowe.SprawozdanieFinansoweBO ' + CA
                     var powtorka = await ZapisUmiejscowienia.DodajAsync(sesja, kr, [new NowaDefinicja(kontoRr, reczne.IdPola, funkcjaMa, reczne.Korygujaco)]);
                     Wynik(powtorka.Dodane.Count == 0 && powtorka.PominieteDuplikaty.Count == 1, $"{kontoRr}: zapis programem tego samego = rozpoznany duplikat (ten sam GUID, pozycja, znak)");
                     // ta sama wartość pod innym kodem wersji: nexo odczytuje funkcję i uznaje ją za to samo podłączenie, więc duplikat
-                    var btSamoKodem = funkcjaMa == "SaldoWnBKZWF" ? "ObrotyNarastajacoWn" : "ObrotyNarastajacoMa";
-                    var inny = await ZapisUmiejscowienia.DodajAsync(sesja, kr, [new NowaDefinicja(kontoRr, reczne.IdPola, btSamoKodem, reczne.Korygujaco)]);
+                    var dawnyKod = funkcjaMa == "SaldoWnBKZWF" ? "ObrotyNarastajacoWn" : "ObrotyNarastajacoMa";
+                    var inny = await ZapisUmiejscowienia.DodajAsync(sesja, kr, [new NowaDefinicja(kontoRr, reczne.IdPola, dawnyKod, reczne.Korygujaco)]);
                     Wynik(inny.Dodane.Count == 0 && inny.PominieteDuplikaty.Count == 1, $"{kontoRr}: dawny kod z 0.6.1 = ta sama funkcja (duplikat)");
                 }
 
@@ -265,10 +264,10 @@ VALUES (N'InsERT.Moria.SprawozdaniaFinansowe.Nowe.SprawozdanieFinansoweBO ' + CA
                 // same operations a second time if one of the checks below throws.
                 zapisaneOperacje.Clear();
                 // ContainsKey shows the account back in the report as unlinked.
-                Wynik((await RepozytoriumSprawozdania.DefinicjeAsync(sesja, k, konto)).Count == 0 && (await WykonajBilansAsync(bilans, true)).ContainsKey(konto), $"bilans: {konto} znów niepodłączone");
+                Wynik((await RepozytoriumSprawozdania.DefinicjeAsync(sesja, k, konto)).Count == 0 && (await WykonajRaportAsync(bilans, true)).ContainsKey(konto), $"bilans: {konto} znów niepodłączone");
                 Wynik((await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kr, kontoR)).Count == 0, $"RZiS: {kontoR} bez podłączenia");
                 // Only the number of report rows is compared.
-                Wynik((await WykonajBilansAsync(rzis, false)).Count == raportR0.Count, $"raport RZiS jak przed testem ({raportR0.Count} kont)");
+                Wynik((await WykonajRaportAsync(rzis, false)).Count == raportR0.Count, $"raport RZiS jak przed testem ({raportR0.Count} kont)");
                 Wynik((await RepozytoriumSprawozdania.DefinicjeAsync(sesja, k)).Count == liczbaPrzed, $"liczba podłączeń bilansu jak przed testem ({liczbaPrzed})");
             }
             catch (Exception ex)

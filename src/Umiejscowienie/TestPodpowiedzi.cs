@@ -19,18 +19,18 @@ public static class TestPodpowiedzi
     {
         // Parametry w linii komend (kolejność dowolna): serwer=, baza=, program=, rok=, bilans=.
         // Bez nich przyjmowane są wartości domyślne.
-        Dictionary<string, string> f = argumenty.Where(a => a.Contains('='))
+        Dictionary<string, string> parametry = argumenty.Where(a => a.Contains('='))
             .Select(a => a.Split('=', 2)).ToDictionary(x => x[0].TrimStart('-').ToLowerInvariant(), x => x[1],
                 StringComparer.OrdinalIgnoreCase);
         // Any program value other than "nexo", or none at all, selects Rewizor.
-        bool nexo = "nexo".Equals(f.GetValueOrDefault("program"),
+        bool nexo = "nexo".Equals(parametry.GetValueOrDefault("program"),
             StringComparison.OrdinalIgnoreCase);
         ProgramInsert program = nexo ? ProgramInsert.RewizorNexo : ProgramInsert.RewizorGT;
-        string serwer = f.GetValueOrDefault("serwer") ??
+        string serwer = parametry.GetValueOrDefault("serwer") ??
                         (nexo ? @".\SQL2017" : @".\SQL2019");
-        string baza = f.GetValueOrDefault("baza") ?? (nexo ? "Nexo_Demo_2" : "rewek");
-        string rok = f.GetValueOrDefault("rok") ?? (nexo ? "Rok 2026" : "2026");
-        string bilans = f.GetValueOrDefault("bilans") ?? (nexo ? "100" : "Bilans");
+        string baza = parametry.GetValueOrDefault("baza") ?? (nexo ? "Nexo_Demo_2" : "rewek");
+        string rok = parametry.GetValueOrDefault("rok") ?? (nexo ? "Rok 2026" : "2026");
+        string bilans = parametry.GetValueOrDefault("bilans") ?? (nexo ? "100" : "Bilans");
         var sesja = new Sesja(program,
             new DaneSerwera(serwer, true), new InformacjaSerwera("", "", ""),
             new Podmiot { Baza = baza, Program = program, Zgodny = true },
@@ -39,19 +39,19 @@ public static class TestPodpowiedzi
         var raportySprawozdan = KatalogRaportow.DlaProgramu(program);
         var sb = new StringBuilder(
             $"Test podpowiedzi po nazwie {DateTime.Now:yyyy-MM-dd HH:mm:ss} - {serwer} / {baza} / {rok}\n");
-        (string Etykieta, string? Semantyka, DefinicjaRaportu Raport)[] miejsca =
+        (string Etykieta, string? WersjaBilansu, DefinicjaRaportu Raport)[] miejsca =
         [
             ("BILANS", bilans, raportySprawozdan.First(r => r.Nazwa.Contains("bilansu"))),
             ("RZiS", null, raportySprawozdan.First(r => r.Nazwa.Contains("zysków")))
         ];
-        foreach ((string miejsce, string? semantyka, DefinicjaRaportu raport) in miejsca)
+        foreach ((string miejsce, string? wersjaBilansu, DefinicjaRaportu raport) in miejsca)
         {
             // The period parameter name differs per program. Only the balance sheet, whose
             // semantics are non-null, also gets WersjaBilansu.
-            var pl = new Dictionary<string, object> { [nexo ? "Okres" : "RokObrotowy"] = rok };
-            if (semantyka != null) pl["WersjaBilansu"] = semantyka;
+            var parametryRaportu = new Dictionary<string, object> { [nexo ? "Okres" : "RokObrotowy"] = rok };
+            if (wersjaBilansu != null) parametryRaportu["WersjaBilansu"] = wersjaBilansu;
 
-            var kontekst = await RepozytoriumSprawozdania.KontekstAsync(sesja, rok, semantyka);
+            var kontekst = await RepozytoriumSprawozdania.KontekstAsync(sesja, rok, wersjaBilansu);
             // ToDictionary throws if the flattened tree repeats an Id.
             var pola = UmiejscowienieWidok.Splaszcz(await RepozytoriumSprawozdania.DrzewoPolAsync(sesja, kontekst))
                 .ToDictionary(x => x.Id);
@@ -62,7 +62,7 @@ public static class TestPodpowiedzi
 
             // konta już podłączone: ile dostałoby podpowiedź i ile z nich zgadza się z obecnym podłączeniem
             var podlaczone = definicje.GroupBy(d => d.Konto).Where(g => nazwy.ContainsKey(g.Key)).ToList();
-            int z = 0, zgodnie = 0;
+            int zPodpowiedzia = 0, zgodnie = 0;
             var chybione = new List<string>();
 
             foreach (var g in podlaczone)
@@ -70,26 +70,26 @@ public static class TestPodpowiedzi
                 // The account's own connections are withheld from PoNazwie, so the hit rate
                 // reflects the name alone rather than the existing assignment.
                 var inne = definicje.Where(d => d.Konto != g.Key).ToList();
-                var podp = Podpowiedzi.PoNazwie(nazwy[g.Key], pola, g.Key, inne,
+                var podpowiedz = Podpowiedzi.PoNazwie(nazwy[g.Key], pola, g.Key, inne,
                     Nadrzedny(g.Key, nazwy));
-                if (podp == null) continue;
-                z++;
+                if (podpowiedz == null) continue;
+                zPodpowiedzia++;
                 // A hit counts when any of the account's connections points to the suggested
                 // field; misses are sampled only up to 40.
-                if (g.Any(d => d.IdPola == podp.Pole.Id)) zgodnie++;
+                if (g.Any(d => d.IdPola == podpowiedz.Pole.Id)) zgodnie++;
                 else if (chybione.Count < 40)
                     chybione.Add(
-                        $"     {g.Key} „{nazwy[g.Key]}” → podp. {Krotko(podp.Pole)} | jest: {string.Join(" / ", g.Select(d => pola.TryGetValue(d.IdPola, out var dp) ? Krotko(dp) : d.IdPola.ToString()).Distinct())}");
+                        $"     {g.Key} „{nazwy[g.Key]}” → podp. {Krotko(podpowiedz.Pole)} | jest: {string.Join(" / ", g.Select(d => pola.TryGetValue(d.IdPola, out var dp) ? Krotko(dp) : d.IdPola.ToString()).Distinct())}");
             }
 
             sb.AppendLine(
-                $"Konta podłączone: {podlaczone.Count}; z podpowiedzią: {z} ({Proc(z, podlaczone.Count)}); " +
-                $"trafne: {zgodnie} z {z} ({Proc(zgodnie, z)}); bez podpowiedzi: {podlaczone.Count - z}");
+                $"Konta podłączone: {podlaczone.Count}; z podpowiedzią: {zPodpowiedzia} ({Proc(zPodpowiedzia, podlaczone.Count)}); " +
+                $"trafne: {zgodnie} z {zPodpowiedzia} ({Proc(zgodnie, zPodpowiedzia)}); bez podpowiedzi: {podlaczone.Count - zPodpowiedzia}");
             if (chybione.Count > 0)
                 sb.AppendLine("Przykłady chybionych:\n" + string.Join("\n", chybione));
 
             // konta z raportu: podpowiedź dla pierwszych 25 wierszy
-            WynikRaportu wynik = await WykonawcaRaportu.WykonajAsync(raport, sesja, pl, CancellationToken.None);
+            WynikRaportu wynik = await WykonawcaRaportu.WykonajAsync(raport, sesja, parametryRaportu, CancellationToken.None);
             // Columns are found by header text; First throws if either header is absent.
             string kKonto = wynik.Kolumny.First(c => c.Naglowek == "Konto").Nazwa,
                 kNazwa = wynik.Kolumny.First(c => c.Naglowek == "Nazwa konta").Nazwa;

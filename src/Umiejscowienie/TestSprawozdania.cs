@@ -55,8 +55,8 @@ public static class TestSprawozdania
         var przypadki = new[]
         {
             (def : katalog.First(r => r.Nazwa.Contains("zysków")), wersja : (string?)null),
-            (def : defBilansu, wersja : (string?)"*"),
-            (def : defBilansu, wersja : (string?)"100"),
+            (def : defBilansu, wersja : "*"),
+            (def : defBilansu, wersja : "100"),
         };
         foreach (var (def, wersja) in przypadki)
         {
@@ -76,12 +76,12 @@ public static class TestSprawozdania
 
             foreach (var pozycja in listaSpraw.Where(x => x.Wartosc.Length > 0))
             {
-                var ct = new Dictionary<string, object>(wartosci) { ["Sprawozdanie"] = pozycja.Wartosc };
+                var parametryRaportu = new Dictionary<string, object>(wartosci) { ["Sprawozdanie"] = pozycja.Wartosc };
                 string? bladRaportu = null;
                 string? bladKroku = null;
                 WynikRaportu? raport = null;
                 KontekstSprawozdania? krok = null;
-                try { raport = await WykonawcaRaportu.WykonajAsync(def, sesja, ct, CancellationToken.None); }
+                try { raport = await WykonawcaRaportu.WykonajAsync(def, sesja, parametryRaportu, CancellationToken.None); }
                 catch (Exception ex) { bladRaportu = Komunikaty.Opisz(ex); }
                 try { krok = await RepozytoriumSprawozdania.KontekstAsync(sesja, okres, wersja, pozycja.Wartosc); }
                 catch (Exception ex) { bladKroku = ex.Message; }
@@ -110,8 +110,8 @@ public static class TestSprawozdania
 
                 if (konto != null)
                 {
-                    var kk = wiersze.FirstOrDefault(r => (string)r[kolKonto] == konto);
-                    r.AppendLine($"     konto {konto}: {(kk == null ? "podłączone (brak w raporcie)" : kk[kolStatus])}" +
+                    var wiersz = wiersze.FirstOrDefault(r => (string)r[kolKonto] == konto);
+                    r.AppendLine($"     konto {konto}: {(wiersz == null ? "podłączone (brak w raporcie)" : wiersz[kolStatus])}" +
                         (zKroku.Contains(konto) ? ", ma podłączenie w kroku 2" : ""));
                 }
                 foreach (var nast in await RepozytoriumSprawozdania.LataNastepneAsync(sesja, krok))

@@ -157,13 +157,13 @@ public static class TestUmiejscowienia
             {
                 var r = await WykonawcaRaportu.WykonajAsync(raportBilansu, sesja,
                     new Dictionary<string, object> { ["RokObrotowy"] = rok, ["WersjaBilansu"] = "Bilans" }, CancellationToken.None);
-                string kk = r.Kolumny.First(k => k.Naglowek == "Konto").Nazwa, ks = r.Kolumny.First(k => k.Naglowek == "Status").Nazwa;
-                return r.Tabela.Rows.Cast<DataRow>().ToDictionary(w => (string)w[kk], w => (string)w[ks]);
+                string kolKonto = r.Kolumny.First(k => k.Naglowek == "Konto").Nazwa, kolStatus = r.Kolumny.First(k => k.Naglowek == "Status").Nazwa;
+                return r.Tabela.Rows.Cast<DataRow>().ToDictionary(w => (string)w[kolKonto], w => (string)w[kolStatus]);
             }
-            var staty = await Statusy();
-            raport.AppendLine($"     przed: 030 = {staty.GetValueOrDefault("030")}, 030-05 = {staty.GetValueOrDefault("030-05")}, " +
-                $"030-05-01 = {staty.GetValueOrDefault("030-05-01")}, 030-01-01 = {staty.GetValueOrDefault("030-01-01")}");
-            if (staty.ContainsKey("030-05-01"))
+            var statusyPrzed = await Statusy();
+            raport.AppendLine($"     przed: 030 = {statusyPrzed.GetValueOrDefault("030")}, 030-05 = {statusyPrzed.GetValueOrDefault("030-05")}, " +
+                $"030-05-01 = {statusyPrzed.GetValueOrDefault("030-05-01")}, 030-01-01 = {statusyPrzed.GetValueOrDefault("030-01-01")}");
+            if (statusyPrzed.ContainsKey("030-05-01"))
             {
                 var pole = (await RepozytoriumSprawozdania.DefinicjeAsync(sesja, kontekst, "030-01")).FirstOrDefault()?.IdPola
                     ?? pola.Values.First(x => x.Definiowalne).Id;
@@ -181,8 +181,8 @@ public static class TestUmiejscowienia
                 Sprawdz(cofniete.GetValueOrDefault("030-05-01") == "niepodłączone" && cofniete.GetValueOrDefault("030-05") == "niepodłączone",
                     "po cofnięciu 030-05 i 030-05-01 znów „niepodłączone”");
             }
-            if (staty.ContainsKey("030-01-01"))
-                Sprawdz(staty["030-01-01"].StartsWith("ujęte przez konto nadrzędne 030-01"), $"030-01-01: {staty["030-01-01"]}");
+            if (statusyPrzed.ContainsKey("030-01-01"))
+                Sprawdz(statusyPrzed["030-01-01"].StartsWith("ujęte przez konto nadrzędne 030-01"), $"030-01-01: {statusyPrzed["030-01-01"]}");
 
             // 5. Rok następny (półrocze pomijane)
             raport.AppendLine("\n== 5. Zapis także w latach następnych");
