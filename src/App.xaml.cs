@@ -19,15 +19,15 @@ public partial class App : Application
         // Podpowiedzi ekranowe — szybciej i dłużej widoczne niż domyślne, także na wyłączonych
         // kontrolkach. Nadpisanie dla FrameworkElement obejmuje wszystkie okna aplikacji.
         ToolTipService.InitialShowDelayProperty.OverrideMetadata(
-            typeof(System.Windows.FrameworkElement), new FrameworkPropertyMetadata(350));
+            typeof(FrameworkElement), new FrameworkPropertyMetadata(350));
         ToolTipService.ShowDurationProperty.OverrideMetadata(
-            typeof(System.Windows.FrameworkElement), new FrameworkPropertyMetadata(60000));
+            typeof(FrameworkElement), new FrameworkPropertyMetadata(60000));
         ToolTipService.ShowOnDisabledProperty.OverrideMetadata(
-            typeof(System.Windows.FrameworkElement), new FrameworkPropertyMetadata(true));
+            typeof(FrameworkElement), new FrameworkPropertyMetadata(true));
 
         DispatcherUnhandledException += Nieobsluzony;
         AppDomain.CurrentDomain.UnhandledException += (_, a) =>
-            Log.Blad("Nieobsłużony wyjątek (poza wątkiem UI).", a.ExceptionObject as System.Exception);
+            Log.Blad("Nieobsłużony wyjątek (poza wątkiem UI).", a.ExceptionObject as Exception);
         Log.Info($"Start Rewizor Serwis {typeof(App).Assembly.GetName().Version}.");
 
         Log.UsunStare();
@@ -95,14 +95,14 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    private async void UruchomTestPrzewodnika(System.Func<Task<string>> test)
+    private async void UruchomTestPrzewodnika(Func<Task<string>> test)
     {
         int kod = 0;
         try
         {
             Log.Info("Test przewodnika zapisany: " + await test());
         }
-        catch (System.Exception wyjatek)
+        catch (Exception wyjatek)
         {
             Log.Blad("Test przewodnika nie powiódł się.", wyjatek);
             kod = 1;
@@ -110,14 +110,14 @@ public partial class App : Application
         Shutdown(kod);
     }
 
-    private async void UruchomTest(System.Func<Task<string>> test, string nazwa)
+    private async void UruchomTest(Func<Task<string>> test, string nazwa)
     {
         int kod = 0;
         try
         {
             Log.Info($"Test {nazwa} zapisany: {await test()}");
         }
-        catch (System.Exception wyjatek)
+        catch (Exception wyjatek)
         {
             Log.Blad($"Test {nazwa} nie powiódł się.", wyjatek);
             kod = 1;
@@ -132,7 +132,7 @@ public partial class App : Application
         {
             Log.Info("Test biura zapisany: " + await TestBiura.UruchomAsync(argumenty));
         }
-        catch (System.Exception wyjatek)
+        catch (Exception wyjatek)
         {
             Log.Blad("Test biura nie powiódł się.", wyjatek);
             kod = 1;
@@ -148,7 +148,7 @@ public partial class App : Application
             Log.Info("Test umiejscowienia zapisany: " +
                      await TestUmiejscowienia.UruchomAsync(argumenty));
         }
-        catch (System.Exception wyjatek)
+        catch (Exception wyjatek)
         {
             Log.Blad("Test umiejscowienia nie powiódł się.", wyjatek);
             kod = 1;
@@ -163,7 +163,7 @@ public partial class App : Application
         {
             Log.Info("Diagnostyka zapisana: " + await Diagnostyka.UruchomAsync(argumenty));
         }
-        catch (System.Exception wyjatek)
+        catch (Exception wyjatek)
         {
             Log.Blad("Diagnostyka nie powiodła się.", wyjatek);
             kod = 1;

@@ -7,7 +7,7 @@ namespace RewizorSerwis.Przewodnik;
 /// <summary>
 /// Wyszukiwanie elementów w otwartych oknach na potrzeby przewodnika.
 /// </summary>
-internal static partial class Elementy
+internal static class Elementy
 {
     /// <summary>
     /// Ostatnie <i>widoczne</i> otwarte okno typu <typeparamref name="T"/> - nie musi to być

@@ -56,7 +56,7 @@ public static class Sciezki
     private static bool WDemo => Glowne is MainWindow m && m.Praca.Glowna.Demo && !m.Praca.Biuro;
 
     /// <summary>Element okna głównego - tylko dla ścieżki na danych demo.</summary>
-    private static FrameworkElement? WOknieGlownym(System.Func<MainWindow, FrameworkElement?> element)
+    private static FrameworkElement? WOknieGlownym(Func<MainWindow, FrameworkElement?> element)
         => WDemo ? element(Glowne!) : null;
 
     /// <summary>
@@ -144,7 +144,7 @@ public static class Sciezki
     }
 
     // Rok następny dla opisu znacznika „dotyczy lat następnych”.
-    private static string RokNastepny => $"{System.DateTime.Today.Year + 1}";
+    private static string RokNastepny => $"{DateTime.Today.Year + 1}";
 
     /// <summary>
     /// Kroki zaczynające ścieżkę na danych demo: wersja, jedna firma i „Pracuj na

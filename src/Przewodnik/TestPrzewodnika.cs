@@ -282,8 +282,8 @@ public static class TestPrzewodnika
             // The union is the bounding box of all windows. For example, (0,0,800×600) and
             // (700,100,400×300) give (0,0,1100×600).
             Rect ramka = razem.Select(p => p.R).Aggregate(Rect.Union);
-            var wizja = new DrawingVisual();
-            using (DrawingContext kontekst = wizja.RenderOpen())
+            var rysunek = new DrawingVisual();
+            using (DrawingContext kontekst = rysunek.RenderOpen())
             {
                 // The gray fill covers the gaps inside the box that no window occupies.
                 kontekst.DrawRectangle(new SolidColorBrush(Color.FromRgb(0x40, 0x40, 0x40)), null, new Rect(ramka.Size));
@@ -296,7 +296,7 @@ public static class TestPrzewodnika
                 }
             }
             var wyjscie = new RenderTargetBitmap((int)Math.Ceiling(ramka.Width), (int)Math.Ceiling(ramka.Height), 96, 96, PixelFormats.Pbgra32);
-            wyjscie.Render(wizja);
+            wyjscie.Render(rysunek);
             var enkoder = new PngBitmapEncoder();
             enkoder.Frames.Add(BitmapFrame.Create(wyjscie));
             using var plik2 = File.Create(plik);

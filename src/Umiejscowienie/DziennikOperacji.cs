@@ -11,7 +11,7 @@ namespace RewizorSerwis.Umiejscowienie;
 ///
 /// Plik trzymany jest per serwer + baza, w katalogu danych lokalnych aplikacji.
 /// </summary>
-public static partial class DziennikOperacji
+public static class DziennikOperacji
 {
     private static readonly JsonSerializerOptions Opcje = new() { WriteIndented = true };
 

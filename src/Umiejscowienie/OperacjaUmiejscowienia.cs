@@ -10,10 +10,6 @@ public sealed record WierszDziennika(int Id, string Konto, int IdPola, string Po
 /// </summary>
 public sealed class OperacjaUmiejscowienia
 {
-    public OperacjaUmiejscowienia()
-    {
-    }
-
     /// <summary>
     /// These defaults are filled at creation. Values read back from storage replace them through
     /// init.

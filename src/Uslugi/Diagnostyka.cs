@@ -86,11 +86,11 @@ public static class Diagnostyka
         raport.AppendLine().AppendLine("== Strażnik raportów (musi odrzucić / przepuścić)");
         foreach (var (sql, oczekiwane) in PrzypadkiStraznika)
         {
-            var wisi = StrazRaportu.Sprawdz(sql);
+            var zlamania = StrazRaportu.Sprawdz(sql);
             // An empty list from Sprawdz means the query passed; zle marks a result that differs
             // from the expected one.
-            var zle = (wisi.Count == 0) != oczekiwane;
-            raport.AppendLine($"  {(zle ? "ŹLE" : "OK ")} {(oczekiwane ? "przepuść" : "odrzuć ")} | {sql}{(wisi.Count > 0 ? "  → " + string.Join("; ", wisi) : "")}");
+            var zle = (zlamania.Count == 0) != oczekiwane;
+            raport.AppendLine($"  {(zle ? "ŹLE" : "OK ")} {(oczekiwane ? "przepuść" : "odrzuć ")} | {sql}{(zlamania.Count > 0 ? "  → " + string.Join("; ", zlamania) : "")}");
         }
 
         return Zapisz(raport);
