@@ -137,7 +137,7 @@ public static class Sciezki
 
         // The single-firm word is always typed, never a firm count. The demo paths reach this only
         // with WDemo, which excludes office mode.
-        pole.Text = "POTWIERDZAM";
+        pole.Text = PotwierdzenieOkno.Slowo;
         // This confirms through the button marked IsDefault, the same one Enter triggers. Buttons
         // are not looked up by caption.
         Elementy.Kliknij(Elementy.Potomek<Button>(okno, b => b.IsDefault));
