@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         if (praca.Biuro)
         {
             Title = "Rewizor Serwis - biuro (" + Odmiana.Firmy(praca.Sesje.Count) + ")";
-            ProgramText.Text = LiniaProgramuRozszerzenia.Nazwa(praca.Linia) + " · BIURO" + (_sesja.Demo ? " · DEMO" : "");
+            ProgramText.Text = praca.Linia.Nazwa() + " · BIURO" + (_sesja.Demo ? " · DEMO" : "");
             KontekstText.Text = $"Serwer  {_sesja.Serwer.Serwer}     Firm  {praca.Sesje.Count}" +
                 $"     Konto Windows  {Environment.UserName}";
             KontekstText.ToolTip = "Podmioty i wersje bilansu:\n" + string.Join("\n", praca.Sesje.Select(s =>
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
     // W biurze wersję bilansu bierze się z ustawień każdej firmy, nie z pola parametru.
     private bool WersjaZPodmiotow(ParametrRaportu p)
     {
-        return _praca.Biuro && p.Nazwa == "WersjaBilansu" && WersjaBilansuRozszerzenia.PrzyFirmie(_sesja.Program);
+        return _praca.Biuro && p.Nazwa == "WersjaBilansu" && _sesja.Program.PrzyFirmie();
     }
 
     internal Praca Praca
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
             {
                 // No control exists for this parameter, so the standard version is supplied here.
                 // WersjaDla later gives each firm the version from its own settings.
-                slownik[p.Nazwa] = WersjaBilansuRozszerzenia.WartoscParametru(WersjaBilansu.Standardowy, _sesja.Program);
+                slownik[p.Nazwa] = WersjaBilansu.Standardowy.WartoscParametru(_sesja.Program);
                 continue;
             }
 
@@ -843,7 +843,7 @@ public partial class MainWindow : Window
             if (_praca.Biuro)
             {
                 EksportXlsx.ZapiszBiuro(_wynik, _widok, plik.FileName,
-                    $"{LiniaProgramuRozszerzenia.Nazwa(_praca.Linia)}, biuro: {Odmiana.Firmy(_praca.Sesje.Count)}, serwer {_sesja.Serwer.Serwer}",
+                    $"{_praca.Linia.Nazwa()}, biuro: {Odmiana.Firmy(_praca.Sesje.Count)}, serwer {_sesja.Serwer.Serwer}",
                     UkladEksportuCombo.SelectedIndex == 1, _podsumowanie);
             }
             else
